@@ -1,0 +1,3 @@
+namespace RokAccountNotes.Services;
+
+public enum BuffCategory { Economic, Military }

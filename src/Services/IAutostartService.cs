@@ -1,0 +1,6 @@
+namespace RokAccountNotes.Services;
+
+public interface IAutostartService
+{
+    void SetEnabled(bool enabled);
+}

@@ -1,0 +1,5 @@
+namespace RokAccountNotes.Services;
+
+internal static partial class InternalSmokeTestRunner
+{
+}
