@@ -12,4 +12,4 @@ public enum ChecklistRecurrence { Daily, Weekly, Individual }
 
 public enum TaskIntervalUnit { Hours, Days, Weeks }
 
-public enum TaskScheduleKind { None, DailyAtTime, WeeklyAtTime, Interval }
+public enum TaskScheduleKind { None, DailyAtTime, WeeklyAtTime, Interval, Indefinite }

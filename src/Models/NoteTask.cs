@@ -3,11 +3,6 @@ using RokAccountNotes.Services;
 
 namespace RokAccountNotes.Models;
 
-/// <summary>One repeating rule for the account checklist.</summary>
-public enum TaskScheduleKind { FixedDaily, FixedWeekly, EveryNDays, EveryNWeeks, OnceAt }
-
-public enum TaskIntervalUnit { Minutes, Hours, Days, Weeks, Months, Years }
-
 /// <summary>A small structured schedule used by every player-added task.</summary>
 public sealed class TaskSchedule
 {

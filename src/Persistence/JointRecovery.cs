@@ -110,6 +110,7 @@ public static partial class JointRecovery
         }
     }
     public static void Verify(string backup) => Read(backup, null);
+    public static void Restore(string backup, string target) => Read(backup, target);
     private static void Read(string backup, string? target)
     {
         using var archive = ZipFile.OpenRead(backup);

@@ -38,7 +38,7 @@ public static class ActionPointLedger
 			var b = g.OrderBy(v => v.BattleAtUtc).ThenBy(v => v.AttackId, StringComparer.Ordinal).First();
 			// The cost is held between 1 and 1000 before the Peacekeeping discount of 10 is taken
 			// off, and it never goes below 0.
-			var ap = Math.Clamp(CombatSettings.Ap(configuration, g.Key.Receiver, b.BattleAtUtc), 1, 1000);
+			var ap = Math.Clamp(CombatSettings.Ap(configuration, g.Key.Receiver, b.BattleAtUtc, false), 1, 1000);
 			int discount = CommanderIdentity.IsPeacekeeping(b.PrimaryCommanderId) ? 10 : 0;
 			return new Event(g.Key.Receiver, BarbKey(b), b.BattleAtUtc, Math.Max(0, ap - discount));
 		}).ToList();

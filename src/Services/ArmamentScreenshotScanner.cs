@@ -1,11 +1,12 @@
+using System.IO;
 using System.Diagnostics;
 using System.Globalization;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using RokNotes.Shared;
 using Tesseract;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 namespace RokAccountNotes.Services;
 

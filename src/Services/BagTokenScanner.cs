@@ -141,7 +141,7 @@ public static class BagTokenScanner
             // merged as an overlap.
             if (!seenImages.Add(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))))) continue;
             using var loaded = new Bitmap(path);
-            var cards = ResourceChestScreenshotScanner.FindTiles(loaded, tight: true, whiteThreshold: 60, authoritativeTags: false);
+            var cards = ResourceChestScreenshotScanner.FindTiles(loaded, gold: true, minimumSize: 60, closeGaps: false);
             var locatedBadges = new List<BagTokenObservation>();
             foreach (var tile in cards.OrderBy(t => t.Top).ThenBy(t => t.Left))
             {
@@ -166,7 +166,7 @@ public static class BagTokenScanner
                 long? count = null;
                 // An unreadable quantity leaves the count null, which later asks the user to enter
                 // it.
-                try { count = ResourceChestScreenshotScanner.ReadQuantity(loaded, engine, new Rectangle(tile.X + tile.Width / 15, tile.Y + (int)(tile.Height * .67), (int)(tile.Width * .88), (int)(tile.Height * .29)), white: true); } catch (InvalidDataException) { }
+                try { count = ResourceChestScreenshotScanner.ReadQuantity(loaded, engine, new Rectangle(tile.X + tile.Width / 15, tile.Y + (int)(tile.Height * .67), (int)(tile.Width * .88), (int)(tile.Height * .29)), conservative: true); } catch (InvalidDataException) { }
                 var crop = loaded.Clone(tile, PixelFormat.Format24bppRgb);
                 using var crop2 = crop; byte[]? png;
                 using (var buffer = new MemoryStream()) { crop.Save(buffer, ImageFormat.Png); png = buffer.ToArray(); }

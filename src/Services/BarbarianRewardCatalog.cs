@@ -166,7 +166,7 @@ public static class BarbarianRewardCatalog
             // Value is the amount times the per-item units. For example, 4 of the 5,000 XP tome
             // gives 20000 in "XP from tomes".
             yield return new(definition.Category, definition.Unit,
-                aggregate.Amount * definition.Units, prefix + Detail(aggregate));
+                aggregate.Amount * (double)definition.Units, prefix + Detail(aggregate));
         }
     }
 

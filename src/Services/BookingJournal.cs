@@ -387,7 +387,7 @@ public static class BookingJournal
             {
                 // A gem gathering result is shown as a type 1, subtype 25 reward so that the gem
                 // status check can see it.
-                book("gather", r.ReportId, r.ReportAtUtc, "Farm", "Gathering", [], cityAmounts(r.ReportAtUtc, (r.Resource, r.GatheredAmount)),
+                book("gather", r.ReportId, r.ReportAtUtc, "Farm", "Gathering", [], cityAmounts(r.ReportAtUtc, (r.Resource, (decimal)r.GatheredAmount)),
                     false, r.Resource + ": " + BarbarianRewardCatalog.Quantity(r.GatheredAmount), shownLoot: r.Resource == "Gems"
                         ? new[] { new BarbarianReward(1, 25, r.GatheredAmount) }
                         : null);

@@ -1,6 +1,7 @@
 using RokAccountNotes.Models;
 using System.Globalization;
 using System.IO;
+using System.Net.Http;
 using MarauderSchedule = RokAccountNotes.Services.MarauderRewardSync.Schedule;
 using System.Text;
 using System.Text.Json;

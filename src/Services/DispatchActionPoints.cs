@@ -34,7 +34,7 @@ public static class DispatchActionPoints
     {
         var states = config.Accounts.Where(a => !string.IsNullOrWhiteSpace(a.RokId))
             .Select(a => (Id: a.RokId.Trim(), State: a.RecurringChecklist))
-            .Concat(config.FarmRecurringChecklists.Select(p => (p.Key, p.Value)));
+            .Concat(config.FarmRecurringChecklists.Select(p => (Id: p.Key, State: p.Value)));
         // Accounts come before farm states, so on a shared id the account's state is the one read.
         foreach (var group in states.GroupBy(s => s.Id))
             foreach (var day in group.First().State.DispatchActionPointSpending.Where(p => p.Value.Active

@@ -10,7 +10,7 @@ public static class EquipmentWishlist
 {
 	public static NoteTask Add(AccountSettings account, JsonElement equipment, string slot)
 	{
-		var selected = CatalogSelection.Equipment(equipment, slot);
+		var selected = CatalogSelection.Equipment(equipment, slot, 0, "None", 0);
 		var materials = new int[4];
 		foreach (var material in equipment.GetProperty("Materials").EnumerateArray())
 		{

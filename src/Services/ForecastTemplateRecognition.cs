@@ -1,3 +1,4 @@
+using System.IO;
 using RokAccountNotes.Models;
 using System.Drawing;
 using System.Reflection;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Channels;
-using RokAccountNotes.Ocr;
 using RokAccountNotes.Persistence;
 
 namespace RokAccountNotes.Services;

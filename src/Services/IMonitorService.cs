@@ -1,3 +1,4 @@
+using RokAccountNotes.Interop;
 using RokAccountNotes.Models;
 
 namespace RokAccountNotes.Services;

@@ -47,7 +47,7 @@ public static class LinkedAccountImport
                 }
                 account.RokId = row.RokId;
                 account.AccountName = row.Name;
-                account.Mode = row.Kind == "fillers" ? AccountMode.Farm : AccountMode.Main;
+                account.Mode = row.Kind == "fillers" ? AccountMode.Farm : AccountMode.Normal;
             }
             account.WebsiteConnectionId = row.WebsiteConnectionId;
             account.UseKingdomWebsite = true;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -74,7 +75,7 @@ public sealed class MarauderRewardSync
             .GroupBy(r => (r.Receiver, r.ReportId, r.AttackId)).Select(g => g.Last())
             .Select(r => { string id = Identity(r); string who = BattleObservations.Digest(r.Receiver);
                 return new Observation(id, who, r.BattleAtUtc.ToUnixTimeSeconds(), RewardDashboardSummary.HasDefeatReward(r),
-                    BarbarianHealingCosts.Wounded(r), RewardDashboardSummary.Barbs(r),
+                    BarbarianHealingCosts.Wounded(r), RewardDashboardSummary.Barbs([r]),
                     BarbarianHealingCosts.Wounded(r) is not null ? healing?.Entries.GetValueOrDefault((r.Receiver, HealingPotionLedger.Key(r)))?.Resources : null,
                     BarbarianHealingCosts.Wounded(r) is not null ? healing?.Entries.GetValueOrDefault((r.Receiver, HealingPotionLedger.Key(r)))?.Used : null); })
             .OrderBy(r => r.identity, StringComparer.Ordinal).ToList();

@@ -37,7 +37,7 @@ public static class MaterialForecast
                 RandomChests = state.RandomChests.ToArray(),
                 ChoiceChests = state.ChoiceChests.ToArray()
             };
-            if (settings.ForecastVip) projected.ChoiceChests[vip.Quality] += checked(days * vip.Count);
+            if (settings.ForecastVip) projected.ChoiceChests[vip.ChestIndex] += checked(days * vip.Amount);
             // In the permanent estimate daily support never runs out; otherwise it stops after the
             // remaining support days.
             projected.ChoiceChests[1] += checked(20 * (permanent && settings.ForecastSupply ? days : Math.Min(days, supplyDays)));

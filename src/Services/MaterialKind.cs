@@ -1,5 +1,3 @@
 namespace RokAccountNotes.Services;
 
-public enum MaterialKind { Leather, IronOre, AnimalBone, Ebony }
-
 public enum MaterialQuality { Gray, Green, Blue, Purple, Gold }

@@ -1,9 +1,11 @@
+using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 using Tesseract;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 namespace RokAccountNotes.Services;
 
@@ -149,8 +151,8 @@ public static class MaterialScreenshotScanner
 
     private static Rectangle[] EquipmentTiles(Bitmap image)
     {
-        return ResourceChestScreenshotScanner.FindTiles(image, requireCommonFrame: true, minimumGridCount: 60,
-                allowMissingCorners: false)
+        return ResourceChestScreenshotScanner.FindTiles(image, gold: true, minimumSize: 60,
+                closeGaps: false)
             .Where(r => r.Left < image.Width * .66 && r.Top > image.Height * .17 &&
                         r.Bottom < image.Height * .86)
             .OrderBy(r => Math.Round(r.Top / (image.Height * .035)))
@@ -180,8 +182,8 @@ public static class MaterialScreenshotScanner
     }
 
     private static Rectangle[] MaterialTiles(Bitmap image) =>
-        ResourceChestScreenshotScanner.FindTiles(image, requireCommonFrame: true, minimumGridCount: 40,
-                allowMissingCorners: true)
+        ResourceChestScreenshotScanner.FindTiles(image, gold: true, minimumSize: 40,
+                closeGaps: true)
             .Where(tile => tile.Left > image.Width * .53 && tile.Right < image.Width * .75 &&
                            tile.Top > image.Height * .32 && tile.Bottom < image.Height * .75)
             .ToArray();
@@ -199,7 +201,7 @@ public static class MaterialScreenshotScanner
             {
                 var neighbors = tiles.Where(other => Math.Abs(other.tile.Top - tile.Top) < tile.Height * .2 &&
                                                     other.recognized.HasValue)
-                    .Select(other => other.recognized!.Value.material).ToArray();
+                    .Select(other => other.recognized!.Value.Material).ToArray();
                 if (neighbors.Length >= 2 && neighbors.Distinct().Count() == 1)
                     recognized = (neighbors[0], MaterialChestRecognition.Quality(image, tile));
             }

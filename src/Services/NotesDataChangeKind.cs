@@ -25,3 +25,8 @@ public enum NotesDataChangeKind
     /// </summary>
     All = Configuration | Farms | Notifications
 }
+
+public sealed class NotesDataChangedEventArgs(NotesDataChangeKind kind) : EventArgs
+{
+    public NotesDataChangeKind Kind { get; } = kind;
+}

@@ -1,3 +1,4 @@
+using System.IO;
 namespace RokAccountNotes.Services;
 
 public sealed record ResourceChestDefinition(int Key, string Name, int? ReportItemId, string Contents)

@@ -12,8 +12,8 @@ public static class RewardImportAccounts
     /// Local and linked cached farms are offered only while their ROK ID is not used by a configured account.
     /// </summary>
     public static IEnumerable<(string Account, string Farm)> Farms(AppConfiguration configuration) =>
-        configuration.LocalFarms.Select(f => (f.RokId.Trim(), f.Name))
-            .Concat(configuration.FarmCache.Where(f => f.IsLinked).Select(f => (f.RokId.Trim(), f.Name)))
+        configuration.LocalFarms.Select(f => (Account: f.RokId.Trim(), Farm: f.Name))
+            .Concat(configuration.FarmCache.Where(f => f.IsLinked).Select(f => (Account: f.RokId.Trim(), Farm: f.Name)))
             .Where(f => f.Account.Length > 0 && !configuration.Accounts.Any(a => a.RokId.Trim() == f.Account))
             .DistinctBy(f => f.Account);
 

@@ -3,7 +3,7 @@ using RokAccountNotes.Models;
 
 namespace RokAccountNotes.Services;
 
-public sealed record RewardDefinition(string Name, string Category, double Units, string Unit);
+public sealed record RewardDefinition(string Name, string Category, decimal Units, string Unit);
 /// <summary>
 /// Total and Breakdown are display text; Value and EstimatedValue hold the numeric amounts.
 /// </summary>

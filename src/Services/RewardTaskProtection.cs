@@ -8,17 +8,17 @@ public static class RewardTaskProtection
     /// chest stage above zero, by trimmed text ignoring case.
     /// </summary>
     public static string? KeyForText(string text) => WeeklyVipShopRewards.ForText(text)?.Key ??
-        RecurringChecklistService.DailyTasks.FirstOrDefault(r => (r.ResetKey == "claim-daily-vip" || DailyChestRewards.Stage(r.ResetKey) > 0) &&
-            string.Equals(r.Text, text.Trim(), StringComparison.OrdinalIgnoreCase)).ResetKey;
+        RecurringChecklistService.DailyTasks.FirstOrDefault(r => (r.Key == "claim-daily-vip" || DailyChestRewards.Stage(r.Key) > 0) &&
+            string.Equals(r.Text, text.Trim(), StringComparison.OrdinalIgnoreCase)).Key;
 
     public static string? Title(string? key) => WeeklyVipShopRewards.All.FirstOrDefault(r => r.Key == key)?.Text ??
-        RecurringChecklistService.DailyTasks.FirstOrDefault(r => r.ResetKey == key && (r.ResetKey == "claim-daily-vip" || DailyChestRewards.Stage(r.ResetKey) > 0)).Text;
+        RecurringChecklistService.DailyTasks.FirstOrDefault(r => r.Key == key && (r.Key == "claim-daily-vip" || DailyChestRewards.Stage(r.Key) > 0)).Text;
 
     /// <summary>
     /// Protected if the key names a protected task or the text matches one, so renamed keys with
     /// familiar text stay protected.
     /// </summary>
     public static bool IsProtected(string key, string text) => Title(key) != null || WeeklyVipShopRewards.ForText(text) != null ||
-        RecurringChecklistService.DailyTasks.Any(r => (r.ResetKey == "claim-daily-vip" || DailyChestRewards.Stage(r.ResetKey) > 0) &&
+        RecurringChecklistService.DailyTasks.Any(r => (r.Key == "claim-daily-vip" || DailyChestRewards.Stage(r.Key) > 0) &&
             string.Equals(r.Text, text.Trim(), StringComparison.OrdinalIgnoreCase));
 }

@@ -70,7 +70,7 @@ public static class SimulatorService
             TalentCatalog.AddBonuses(catalogMarch.PrimaryTalents, catalogMarch.Pairing.BaseStats.TroopType, result);
         }
         var civilization = catalogMarch.CivilizationBuffId ?? catalogMarch.CivilizationId;
-        CivilizationBuffSelection.ApplyMilitary(result, catalogMarch.Buffs.Military, civilization, new(catalogMarch.Pairing.BaseStats.TroopType), catalogMarch.CivilizationIncludedInBuffs,
+        CivilizationBuffSelection.ApplyMilitary(result, catalogMarch.Buffs.Military, civilization, [catalogMarch.Pairing.BaseStats.TroopType], catalogMarch.CivilizationIncludedInBuffs,
             catalogMarch.IncludedCivilizationId ?? civilization);
         // Zero adjustments are skipped so they add no empty rows.
         result.Bonuses.AddRange(catalogMarch.ExtraBonuses.Where(p => p.Value != 0)

@@ -16,6 +16,7 @@ public interface ITrayIconService : IDisposable
 public sealed partial class TrayIconService : ITrayIconService
 {
     private readonly NativeTrayIcon _icon;
+    private readonly System.Windows.Threading.DispatcherTimer _startupRegistration;
     private readonly System.Drawing.Icon _trayImage;
     private bool _disposed;
     private readonly ILogService? _log;

@@ -9,6 +9,7 @@ namespace RokAccountNotes.Services;
 internal sealed partial class UiResponsivenessMonitor : IDisposable
 {
     private readonly Stopwatch _elapsed;
+    private readonly DispatcherTimer _timer;
 
     public UiResponsivenessMonitor(Dispatcher dispatcher, ILogService log)
     {

@@ -40,8 +40,8 @@ public sealed record DashboardAccountRow(
 
 /// <summary>
 /// Item flagged for attention. Slot picks the account; OpensFarms, SectionIndex and OpensAlarms
-/// choose the target view. The last two default to null and false, so callers that omit them get
-/// neither.
+/// choose the target view. SectionIndex and OpensAlarms default to null and false, so callers that
+/// omit them get neither. AlarmCountdown marks an alarm whose due time is shown as a countdown.
 /// </summary>
 public sealed record DashboardAttentionItem(
     string Title,
@@ -51,4 +51,5 @@ public sealed record DashboardAttentionItem(
     int? Slot,
     bool OpensFarms,
     int? SectionIndex = null,
-    bool OpensAlarms = false);
+    bool OpensAlarms = false,
+    bool AlarmCountdown = false);

@@ -478,6 +478,36 @@ public static partial class DashboardViewModelBuilder
         return "All active accounts are currently documented and their checklists are clear.";
     }
 
+    /// <summary>
+    /// One focus item per account and concern: missing statistics need data, stale statistics or an
+    /// incomplete equipment set can be improved, and open checklist items are for today.
+    /// </summary>
+    private static IEnumerable<DashboardFocusItem> BuildFocusItems(IReadOnlyList<AccountSettings> accounts,
+        IReadOnlyList<WebsiteFarm> farms, DateTimeOffset nowUtc)
+    {
+        foreach (var account in accounts)
+        {
+            var key = $"account:{account.Slot}";
+            if (!HasResourceData(account) || account.Troops.TotalUnits <= 0)
+                yield return new DashboardFocusItem(key + ":data", account.AccountName,
+                    "Import resource and troop statistics.", "Needs data", account.HeaderColor, account.Slot, false, 2);
+            else if (IsOlderThan(account.Resources.LastResourceImportUtc, nowUtc, TimeSpan.FromDays(7))
+                     || IsOlderThan(account.Troops.LastImportUtc, nowUtc, TimeSpan.FromDays(14)))
+                yield return new DashboardFocusItem(key + ":stale", account.AccountName,
+                    "Refresh the older statistics.", "Improve", account.HeaderColor, account.Slot, false, 2);
+            if (ActiveEquipment(account) is { } set && set.Entries.Count(HasEquipment) < 8)
+                yield return new DashboardFocusItem(key + ":equipment", account.AccountName,
+                    $"Selected equipment set has {set.Entries.Count(HasEquipment)}/8 slots.", "Improve", account.HeaderColor, account.Slot, false, 1);
+            var open = account.Tasks.Count(task => !task.IsCompleted);
+            if (open > 0)
+                yield return new DashboardFocusItem(key + ":tasks", account.AccountName,
+                    $"{open} checklist items are still open.", "Today", account.HeaderColor, account.Slot, false, 3);
+        }
+        foreach (var farm in farms.Where(farm => farm.Checklist.Any(task => !task.IsCompleted)))
+            yield return new DashboardFocusItem($"farm:{farm.RokId.Trim()}:tasks", farm.Name,
+                $"{farm.Checklist.Count(task => !task.IsCompleted)} farm checklist items are still open.", "Today", farm.AccentColor, null, true, null);
+    }
+
     private static int FocusPriority(string priority) => priority switch
     {
         "Needs data" => 3,

@@ -44,6 +44,7 @@ public sealed partial class NoteViewModel : ObservableObject
 
     public AccountSettings Account { get; }
     public ObservableCollection<NoteTask> Tasks { get; }
+    private ICollectionView? _visibleTasks;
     public ICollectionView VisibleTasks => _visibleTasks ??= CreateTaskView();
     public ObservableCollection<NoteTask> FutureTasks { get; }
     public IReadOnlyList<AccountDataHint> DataHints { get; private set; }
