@@ -493,7 +493,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
             // The AP ledger is calculated only when some profile wants a full notification.
             // Otherwise an empty result skips that work.
             var action = _settings.Current.ActionPoints.Any(p => p.Value.NotifyWhenFull)
-                ? ActionPointLedger.Calculate(_settings.Current, _balanceBattles, _balanceForts, DateTimeOffset.UtcNow, includeReferenceSource: false)
+                ? ActionPointLedger.Calculate(_settings.Current, _balanceBattles, _balanceForts, DateTimeOffset.UtcNow, includeJournal: false)
                 : new ActionPointLedger.Result([], new Dictionary<string, ActionPointLedger.Balance>());
             foreach (var (id, profile) in _settings.Current.ActionPoints.Where(p => p.Value.NotifyWhenFull))
             {
@@ -513,9 +513,9 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
                         $"Estimated AP: {current:N0} / {balance.Maximum:N0}", ToolTipIcon.Info);
                     // A fresh GUID gives every AP-full journal entry its own key, so repeated
                     // fills are not merged.
-                    _activity.Append(new(new(string.Concat("ap-full-", Guid.NewGuid().ToString("N")), id,
+                    _activity.Append([new(string.Concat("ap-full-", Guid.NewGuid().ToString("N")), id,
                         DateTimeOffset.UtcNow, "AP full notification",
-                        $"{name}: estimated AP {current:N0} / {balance.Maximum:N0}.")));
+                        $"{name}: estimated AP {current:N0} / {balance.Maximum:N0}.")]);
                 }
             }
         }
@@ -674,7 +674,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
         {
             signedInRokId = rokId;
             _settings.Current.General.LastLoginRokId = rokId;
-        }, initialConnection: connection);
+        }, website: connection);
         if (owner is not null)
         {
             dialog.Owner = owner;
@@ -720,7 +720,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
             return false;
         }
 
-        var dialog = new LoginWindow(_authentication, "", rokId => linkedRokId = rokId, false, initialConnection: connection);
+        var dialog = new LoginWindow(_authentication, "", rokId => linkedRokId = rokId, false, website: connection);
         if (owner is not null)
         {
             dialog.Owner = owner;
@@ -798,7 +798,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
     /// The farms argument is not read. The migration works from the current settings and always
     /// reports success.
     /// </summary>
-    public async Task<(bool Success, string Message)> ConvertWebsiteFarmsToLocalAsync(IReadOnlyList<FarmCacheEntry> farms)
+    public async Task<(bool Confirmed, string ErrorMessage)> ConvertWebsiteFarmsToLocalAsync(IReadOnlyList<FarmCacheEntry> farms)
     {
         LocalFarmMigration.Apply(_settings.Current);
         _dataStore.ReloadLocalFarms();
@@ -1392,7 +1392,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
         {
             _reportManagerWindow = new ReportManagerImportWindow(async () =>
             {
-                state.Paused = !state.Paused; _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused);
+                state.Paused = !state.Paused; _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused, state.Completed);
                 try
                 {
                     await _settings.SaveAsync();
@@ -1402,7 +1402,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
             });
             _reportManagerWindow.Closed += (_, _) => _reportManagerWindow = null;
         }
-        _reportManagerWindow.Update(ReportManagerStatus(), state.Paused);
+        _reportManagerWindow.Update(ReportManagerStatus(), state.Paused, state.Completed);
         _reportManagerWindow.Show();
         _reportManagerWindow.Activate();
     }
@@ -1423,7 +1423,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
             var progress = new Progress<ReportManagerProgress>(p =>
             {
                 state.Status = $"{p.Processed:N0} / {p.Total:N0} files checked · {p.Imported:N0} imported · {p.Existing:N0} already saved · {p.Failed:N0} unreadable";
-                _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused);
+                _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused, state.Completed);
             });
             var importer = new ReportManagerImportService(new(Path.Combine(_settings.ConfigurationDirectory, "gathering.sqlite")));
             while (!_notificationStop.IsCancellationRequested)
@@ -1445,7 +1445,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
                 catch (IOException exception) when ((exception.HResult & 0xffff) is 32 or 33)
                 {
                     state.Status = "Archive is busy. Report import will retry automatically.";
-                    _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused);
+                    _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused, state.Completed);
                     await Task.Delay(TimeSpan.FromSeconds(30), _notificationStop.Token);
                     continue;
                 }
@@ -1455,7 +1455,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
                 state.Completed = summary.Failed == 0;
                 state.Status = $"Watching for new reports. Last pass: {summary.Imported:N0} imported · {summary.Existing:N0} already checked · {summary.Failed:N0} unreadable (retried automatically).";
                 await _settings.SaveAsync(_notificationStop.Token);
-                _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused);
+                _reportManagerWindow?.Update(ReportManagerStatus(), state.Paused, state.Completed);
                 if (!wasComplete && state.Completed)
                     _tray.ShowMessage("Report Manager import", "Initial import finished. New game reports will be collected automatically.", ToolTipIcon.Info);
                 await Task.Delay(TimeSpan.FromMinutes(1), _notificationStop.Token);
@@ -1469,7 +1469,7 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
             state.Paused = true;
             state.Status = "Import stopped: " + exception.Message + ". Resume to retry. Saved reports are retained.";
             _log.Error("Report Manager import paused.", exception);
-            _reportManagerWindow?.Update(ReportManagerStatus(), true);
+            _reportManagerWindow?.Update(ReportManagerStatus(), true, state.Completed);
             try { await _settings.SaveAsync(); } catch (Exception saveException) { _log.Error("Could not save import state.", saveException); }
         }
     }

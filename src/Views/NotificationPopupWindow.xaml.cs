@@ -64,11 +64,14 @@ public partial class NotificationPopupWindow : Window
         PositionPopup();
     }
 
-    private void PositionPopup()
+    private void PositionPopup() => Place(this, _monitorDeviceName, _position);
+
+    /// <summary>Puts a popup window in the chosen corner of the chosen monitor.</summary>
+    internal static void Place(Window window, string monitorDeviceName, NotificationPopupPosition position)
     {
         // Before loading, ActualWidth and ActualHeight are still zero, which would put the popup
         // off its corner.
-        if (!IsLoaded)
+        if (!window.IsLoaded)
         {
             return;
         }
@@ -76,18 +79,18 @@ public partial class NotificationPopupWindow : Window
         var screen = screens.FirstOrDefault(candidate =>
             string.Equals(
                 candidate.DeviceName,
-                _monitorDeviceName,
+                monitorDeviceName,
                 StringComparison.OrdinalIgnoreCase))
             ?? screens.FirstOrDefault(candidate => candidate.Primary)
             ?? screens.First();
         // WorkingArea leaves out the taskbar. Its pixel values are used as WPF units, so they line
         // up only at 100% scaling.
         var area = screen.WorkingArea;
-        double width = ActualWidth;
-        double height = ActualHeight;
+        double width = window.ActualWidth;
+        double height = window.ActualHeight;
         // Corners sit 18 units in from the edges. For a 1920x1040 area with a 380x200 popup,
         // BottomRight gives (1522, 822). Any other enum value falls to BottomRight.
-        var point = _position switch
+        var point = position switch
         {
             NotificationPopupPosition.TopLeft => (area.Left + 18.0, area.Top + 18.0),
             NotificationPopupPosition.TopRight => (area.Right - width - 18.0, area.Top + 18.0),
@@ -97,8 +100,8 @@ public partial class NotificationPopupWindow : Window
                 area.Top + ((area.Height - height) / 2.0)),
             _ => (area.Right - width - 18.0, area.Bottom - height - 18.0)
         };
-        Left = point.Item1;
-        Top = point.Item2;
+        window.Left = point.Item1;
+        window.Top = point.Item2;
     }
 
     private async void Delete_Click(object sender, RoutedEventArgs e)
