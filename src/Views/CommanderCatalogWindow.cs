@@ -1,4 +1,8 @@
+using System.IO;
 using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using RokAccountNotes.Models;
 using RokAccountNotes.Services;
 

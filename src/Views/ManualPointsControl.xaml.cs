@@ -136,6 +136,49 @@ public partial class ManualPointsControl : UserControl
 
     private async void Apply_Click(object sender, RoutedEventArgs e) => await BookAsync();
 
+    /// <summary>
+    /// Books the entered change for the selected member. A failed booking stays pending and is
+    /// sent again with the same request id, so a retry never books twice.
+    /// </summary>
+    private async Task BookAsync()
+    {
+        if (_busy || Client is null) return;
+        if (_pending is null)
+        {
+            if (_member is null) { Status.Text = "Select a member from the results."; return; }
+            var template = ReasonTemplate.SelectedItem as ManualPointReason;
+            var free = FreeMode.IsChecked == true;
+            var reason = free ? FreeReason.Text.Trim() : template?.Name ?? "";
+            if (reason.Length == 0) { Status.Text = free ? "Enter a reason." : "Select a reason."; return; }
+            try
+            {
+                _pending = new ManualPointBooking(Guid.NewGuid().ToString(), _member.Id, free ? null : template!.Id, reason, ParsePoints(Points.Text));
+            }
+            catch (InvalidOperationException ex) { Status.Text = ex.Message; return; }
+        }
+        var booking = _pending;
+        var member = _member;
+        SetBusy(true);
+        try
+        {
+            await Client.BookManualPointsAsync(booking);
+            _pending = null;
+        }
+        catch (Exception ex)
+        {
+            Status.Text = ex.Message + " The booking is kept; click Retry booking to send it again.";
+            return;
+        }
+        finally
+        {
+            SetBusy(false);
+        }
+        // The reload shows the new balance; the confirmation is written after it, because the
+        // reload resets the status line.
+        await ReloadAsync();
+        Status.Text = $"Booked {booking.Points} A-Points for {member?.Name}: {booking.Reason}";
+    }
+
     private void SetBusy(bool busy)
     {
         _busy = busy;

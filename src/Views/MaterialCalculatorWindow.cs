@@ -303,7 +303,7 @@ public sealed class MaterialCalculatorWindow : Window
             _scanStatus.Text = exception.GetBaseException().Message;
             _scanStatus.Foreground = new SolidColorBrush(Color.FromRgb(245, 105, 105));
             _scanStatus.Visibility = Visibility.Visible;
-            ToolDialog.Show(this, exception.GetBaseException().Message, "Material screenshot scan failed", icon: MessageBoxImage.Error);
+            ToolDialog.Show(this, exception.GetBaseException().Message, "Material screenshot scan failed", image: MessageBoxImage.Error);
         }
         finally
         {

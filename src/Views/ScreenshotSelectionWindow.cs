@@ -257,14 +257,17 @@ public sealed class ScreenshotSelectionWindow : Window
     public static ScreenshotSelection? Select(
         Window? owner,
         string title,
-        bool allowMultiple,
+        bool allowMultiple = true,
         bool allowManual = false,
         bool showResourcesHelp = false,
         string? skillImage = null,
         Func<int, CommanderSkill?>? existingSkill = null,
-        bool expertise = false)
+        bool expertise = false,
+        bool latestFirst = false,
+        bool allowQuestionAnchors = true)
     {
-        var window = new ScreenshotSelectionWindow(title, allowMultiple, allowManual, showResourcesHelp, skillImage, existingSkill, expertise);
+        // Without question anchors the dialog shows no "?" help button.
+        var window = new ScreenshotSelectionWindow(title, allowMultiple, allowManual, showResourcesHelp && allowQuestionAnchors, skillImage, existingSkill, expertise);
         if (owner is not null)
         {
             window.Owner = owner;
@@ -278,7 +281,10 @@ public sealed class ScreenshotSelectionWindow : Window
         }
         // The temporary directory goes out with the selection, because accepted clipboard images
         // must outlive the dialog. The caller then owns it.
-        return new ScreenshotSelection(window._paths.ToArray(), window._temporaryDirectory, window._manual)
+        // Latest first orders the paths by file time, newest first; otherwise they keep the order
+        // in which they were added.
+        var paths = latestFirst ? window._paths.OrderByDescending(File.GetLastWriteTimeUtc).ToArray() : window._paths.ToArray();
+        return new ScreenshotSelection(paths, window._temporaryDirectory, window._manual)
         {
             ExistingSkill = window._existingSkill,
         };
@@ -339,7 +345,7 @@ public sealed class ScreenshotSelectionWindow : Window
         {
             // The innermost exception's message is shown, as it usually names the real clipboard
             // or file error.
-            ToolDialog.Show(this, exception.GetBaseException().Message, "Screenshot clipboard", icon: MessageBoxImage.Error);
+            ToolDialog.Show(this, exception.GetBaseException().Message, "Screenshot clipboard", image: MessageBoxImage.Error);
         }
     }
 
