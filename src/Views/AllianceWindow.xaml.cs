@@ -562,6 +562,111 @@ public partial class AllianceWindow : Window
     private void MasterBuilder_Click(object sender, RoutedEventArgs e) => StartScan("master_builder");
     private void Mobilisation_Click(object sender, RoutedEventArgs e) => StartScan("mobilisation");
 
+    /// <summary>
+    /// Runs one scan: picks the event, alliance and game window, opens a server session, captures
+    /// the two profile screens or the scrolled ranking, and shows the preview for review and SAVE.
+    /// A profile scan started from Fake IDs resolves that identity.
+    /// </summary>
+    private async void StartScan(string kind, FakeIdentity? identity = null)
+    {
+        if (_working || _sessionId is not null || _client is null) return;
+        _kind = kind;
+        _resolvingIdentity = identity;
+        _completed = _recoverPreview = false;
+        _profilePreview = default;
+        ScanResults.ItemsSource = null;
+        ScanNotice.Text = DetectedRanks.Text = "";
+        CorrectionHelp.Visibility = CorrectProfileButton.Visibility = MissingRanksPanel.Visibility = Visibility.Collapsed;
+        DetectedRanksHeading.Visibility = DetectedRanksScroll.Visibility = Visibility.Collapsed;
+        _working = true;
+        _cancel = new CancellationTokenSource();
+        var token = _cancel.Token;
+        RefreshButtons();
+        try
+        {
+            long? eventId = null;
+            if (kind == "mobilisation")
+            {
+                var selection = new MobilisationSelectionWindow(await _client.MobilisationOptionsAsync(), true) { Owner = this };
+                if (_closed || selection.ShowDialog() != true) { ScanStatus.Text = "Choose a scanner to begin."; return; }
+                eventId = selection.EventId;
+            }
+            // The profile screen names its own alliance, so a profile scan asks for none.
+            string[] tags = kind == "profile" ? [""] : [.. (await _client.TagsAsync(kind, token)).GetProperty("tags").EnumerateArray().Select(t => t.GetString()!)];
+            var tag = Choose("Alliance", "Which alliance's ranking will you scan?", tags, t => t);
+            if (tag is null) { ScanStatus.Text = tags.Length == 0 ? "No alliance is set up for this scanner on the website." : "Choose a scanner to begin."; return; }
+            var windows = _windows.FindWindows();
+            var window = Choose("Game window", "Which game window should be scanned?", windows, w => w.DisplayName);
+            if (window is null) { ScanStatus.Text = windows.Count == 0 ? "No game window was found. Start Rise of Kingdoms in a supported emulator and try again." : "Choose a scanner to begin."; return; }
+            var sessionId = Guid.NewGuid().ToString();
+            await _client.StartAsync(kind, tag, token, sessionId, identity?.FakeId, eventId);
+            _sessionId = sessionId;
+            RefreshButtons();
+            if (kind == "profile")
+            {
+                await WaitForProfileScreenAsync("1. Open the governor profile in the game window.", "Profile open — take screenshot", token);
+                await CaptureProfileFrameAsync(window, token);
+                await WaitForProfileScreenAsync("2. Open the kill statistics of the same governor.", "Kill statistics open — take screenshot", token);
+                await CaptureProfileFrameAsync(window, token);
+            }
+            else
+            {
+                await WaitForProfileScreenAsync("1. Open the ranking in the game window at rank 1.", "Ranking open — start capture", token);
+                await _windows.ActivateAsync(window, token);
+                _capture = new ScanCaptureSession();
+                RefreshButtons();
+                var progress = new Progress<ScanCaptureProgress>(p =>
+                {
+                    if (_closed) return;
+                    ScanStatus.Text = (p.Draining ? "Processing the remaining captured images…" : "2. Scroll slowly through the whole ranking, then click Stop.") +
+                                      $"\nCaptured {p.Captured} · processed {p.Processed} · skipped {p.Skipped}" +
+                                      (p.WaitingForWindow && !p.Draining ? "\nBring the game window to the foreground to continue." : "");
+                });
+                await _capture.RunAsync(() => _windows.Capture(window), (frame, t) => _client!.FrameAsync(sessionId, frame, t), progress, token);
+            }
+            var preview = await _client!.FinishAsync(sessionId, false, false);
+            if (_closed) return;
+            ShowPreview(preview);
+            if (kind != "profile")
+            {
+                DetectedRanksHeading.Visibility = DetectedRanksScroll.Visibility = Visibility.Visible;
+                // Further screenshots from the clipboard can fill missing ranks before saving.
+                await ContinuePreviewAsync();
+            }
+        }
+        catch (OperationCanceledException) when (!_closed) { await AbortAfterFailureAsync("Scan cancelled."); }
+        catch (Exception ex) when (!_closed)
+        {
+            // With a server session the results so far are kept for Reload preview.
+            if (_sessionId is null) ScanStatus.Text = ex.Message;
+            else PreserveInterruptedScan(ex.Message);
+        }
+        catch { }
+        finally
+        {
+            _capture?.Dispose(); _capture = null;
+            _cancel?.Dispose(); _cancel = null;
+            _working = false;
+            if (_closed) await CleanupClosedAsync(); else RefreshButtons();
+        }
+    }
+
+    /// <summary>
+    /// Lets the user pick one item in a small dialog. A single item is taken without asking; none,
+    /// or a cancelled dialog, gives null.
+    /// </summary>
+    private T? Choose<T>(string title, string prompt, IReadOnlyList<T> items, Func<T, string> label) where T : class
+    {
+        if (items.Count <= 1) return items.FirstOrDefault();
+        var dialog = new Window { Title = title, Owner = this, Width = 420, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = new SolidColorBrush(Color.FromRgb(28, 31, 38)), Foreground = Brushes.WhiteSmoke };
+        var list = new ListBox { ItemsSource = items.Select(label).ToArray(), SelectedIndex = 0, MinHeight = 120, Margin = new Thickness(0, 8, 0, 12) };
+        var ok = new Button { Content = "OK", Padding = new Thickness(14, 6, 14, 6), IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
+        ok.Click += (_, _) => dialog.DialogResult = list.SelectedIndex >= 0;
+        dialog.Content = new StackPanel { Margin = new Thickness(16), Children = { new TextBlock { Text = prompt, TextWrapping = TextWrapping.Wrap }, list, ok } };
+        return dialog.ShowDialog() == true ? items[list.SelectedIndex] : null;
+    }
+
     /// <summary>Lets the administrator leave Scanner for unrelated tasks. Finished guidance
     /// is removed immediately; an unfinished session remains intact on its original tab.</summary>
     private void ScannerTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
