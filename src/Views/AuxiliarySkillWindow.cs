@@ -55,7 +55,7 @@ public sealed class AuxiliarySkillWindow : Window
         panel.Children.Add(_level);
         panel.Children.Add(_description);
         panel.Children.Add(_status);
-        var buttons = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
+        var buttons = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 12, 0, 0) };
         var clear = new Button { Content = "Clear slot", Padding = new Thickness(14, 6, 14, 6) };
         clear.Click += (_, _) => { Selection = null; DialogResult = true; };
         var save = new Button { Content = "Save", Padding = new Thickness(14, 6, 14, 6), IsDefault = true };
@@ -67,7 +67,6 @@ public sealed class AuxiliarySkillWindow : Window
         buttons.Children.Add(clear);
         buttons.Children.Add(save);
         buttons.Children.Add(cancel);
-        buttons.Children.Add(new Border());
         panel.Children.Add(buttons);
         Content = panel;
     }
