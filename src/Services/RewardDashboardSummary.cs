@@ -63,6 +63,31 @@ public static class RewardDashboardSummary
         return totals;
     }
 
+    /// <summary>
+    /// Fort reports, the camp rewards among the other reward mails and the camp battles are matched
+    /// together. A battle that fits a reward is counted with that reward only.
+    /// </summary>
+    public static IReadOnlyList<FortEncounter> FortEncounters(
+        IEnumerable<FortReport> forts,
+        IEnumerable<OtherRewardReport> other,
+        IEnumerable<FortReport> campBattles) =>
+        FortReportMatcher.MatchForCounting(forts
+            .Concat(other.Select(FortReport.EncampmentReward).OfType<FortReport>())
+            .Concat(campBattles));
+
+    /// <summary>
+    /// Rewarded encounters count as forts or camps; battles without a reward yet are counted
+    /// apart and add no rewards.
+    /// </summary>
+    public static FortTotal Forts(IEnumerable<FortEncounter> encounters)
+    {
+        var list = encounters.ToList();
+        var rewarded = list.Where(e => e.HasReward).ToList();
+        return new(rewarded.Count(e => !e.Source.IsEncampment), rewarded.Count(e => e.Source.IsEncampment),
+            list.Count - rewarded.Count, rewarded.Sum(e => e.Source.AwardedAp),
+            BarbarianRewardCatalog.Summarize(rewarded.SelectMany(e => e.Source.Rewards)));
+    }
+
     public static double ResourceAmount(IReadOnlyDictionary<string, double> totals, string resource) =>
         resource == "All resources" ? Resources.Sum(r => totals.GetValueOrDefault(r)) : totals.GetValueOrDefault(resource);
 
@@ -77,5 +102,6 @@ public static class RewardDashboardSummary
     }
     public sealed record BarbarianApSummary(int ReportCount, int SingleReports, int ChainReports, long EstimatedAp,
         Dictionary<string, double> RewardsPerAp);
+    public sealed record FortTotal(int Forts, int Camps, int AwaitingReward, double AwardedAp, IReadOnlyList<RewardTotal> Rewards);
     public sealed record BarbarianLevelAverage(int Level, int Count, int RewardLimitedCount, Dictionary<string, double> Rewards);
 }

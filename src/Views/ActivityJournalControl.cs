@@ -29,6 +29,7 @@ public sealed partial class ActivityJournalControl : UserControl
     private int _revision;
     private string? _archiveId;
     private readonly TextBlock _heading;
+    private readonly System.Windows.Threading.DispatcherTimer _timer;
     private int _offset;
     private bool _reading, _buildingTabs;
     private TaskCompletionSource? _readCompletion;

@@ -4,6 +4,7 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using RokAccountNotes.Services;
+using RokAccountNotes.Windows;
 
 namespace RokAccountNotes.Views;
 

@@ -130,12 +130,12 @@ private void OpenFocus_Click(object sender,RoutedEventArgs e){if(sender is Butto
 /// Farm tasks open without a section. Account tasks open section 3.
 /// </summary>
 private void OpenTaskProgress_Click(object sender,RoutedEventArgs e){if(sender is not Button{Tag:DashboardTaskProgress task})return;_navigate(new(task.Slot,task.IsFarm,false,task.IsFarm?null:3));}
-private void ProgressTasks_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,SectionIndex:4));}
-private void ProgressOpenField_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,SectionIndex:1));}
-private void ProgressEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,SectionIndex:2,SetKey:"set1"));}
-private void ProgressMarchRow_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,SectionIndex:1));}
-private void ProgressMarchEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,SectionIndex:2,SetKey:$"set{row.Number}"));}
-private void OpenFarms_Click(object sender,RoutedEventArgs e)=>_navigate(new(null,true));private void Navigate(DashboardAccountRow row)=>_navigate(new(row.Slot,row.IsFarm));
+private void ProgressTasks_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:4));}
+private void ProgressOpenField_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:1));}
+private void ProgressEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:2,EquipmentSetKey:"set1"));}
+private void ProgressMarchRow_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,false,false,SectionIndex:1));}
+private void ProgressMarchEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,false,false,SectionIndex:2,EquipmentSetKey:$"set{row.Number}"));}
+private void OpenFarms_Click(object sender,RoutedEventArgs e)=>_navigate(new(null,true,false,null));private void Navigate(DashboardAccountRow row)=>_navigate(new(row.Slot,row.IsFarm,false,null));
     /// <summary>
     /// A pending debounced save is cancelled and the placement is written right away, because the
     /// timer would never fire after close. The store handler is detached so a closed window no

@@ -94,7 +94,7 @@ public sealed class ImpactInsightsControl : UserControl
         }
         // The header, including the error text and the Retry button, appears only in the All and
         // Battles sections.
-        if (_section is BattleInsightsSection.All or BattleInsightsSection.Battles)
+        if (_section is BattleInsightsSection.All or BattleInsightsSection.Overview)
             _body.Children.Add(header);
         var data = cache.Data;
         // Without data, the Armaments and Equipment sections still render their views with null
@@ -107,7 +107,7 @@ public sealed class ImpactInsightsControl : UserControl
                 _body.Children.Add(ArmamentUsageView.Create(_equipmentSet?.Armaments, null, _troopType ?? ""));
             return;
         }
-        if (_section is BattleInsightsSection.All or BattleInsightsSection.Battles)
+        if (_section is BattleInsightsSection.All or BattleInsightsSection.Overview)
             _body.Children.Add(CombatOverview(data));
         if (_section is BattleInsightsSection.All or BattleInsightsSection.Armaments)
             _body.Children.Add(ArmamentUsageView.Create(_equipmentSet?.Armaments, data, _troopType ?? ""));
