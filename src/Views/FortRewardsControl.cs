@@ -21,8 +21,7 @@ public sealed class FortRewardsControl : UserControl
     private readonly DataGrid _totals, _rows;
     private readonly TextBox _fortAp;
     private readonly TextBlock _status = new() { Foreground = Brushes.Goldenrod, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
-    private IReadOnlyList<FortReport> _forts = [], _campBattles = [];
-    private IReadOnlyList<OtherRewardReport> _other = [];
+    private IReadOnlyList<FortEncounter> _encounters = [];
     private ActionPointLedger.Result _apLedger = new([], new Dictionary<string, ActionPointLedger.Balance>());
     private HealingPotionLedger.Result _healing = new(new Dictionary<(string, string), HealingPotionLedger.Entry>(), new Dictionary<string, decimal>());
     public IReadOnlySet<string>? SelectedAccountIds { get; set; }
@@ -71,9 +70,12 @@ public sealed class FortRewardsControl : UserControl
         Content = root;
     }
 
+    /// <summary>
+    /// Matching runs here only; the ledger updates that follow every barbarian refresh just redraw.
+    /// </summary>
     public void Update(IReadOnlyList<FortReport> forts, IReadOnlyList<OtherRewardReport> other, IReadOnlyList<FortReport> campBattles)
     {
-        _forts = forts; _other = other; _campBattles = campBattles;
+        _encounters = RewardDashboardSummary.FortEncounters(forts, other, campBattles);
         Render();
     }
 
@@ -109,15 +111,15 @@ public sealed class FortRewardsControl : UserControl
     {
         var names = RewardImportAccounts.DisplayAccounts(_configuration).Where(a => a.RokId.Trim().Length > 0)
             .DistinctBy(a => a.RokId.Trim()).ToDictionary(a => a.RokId.Trim(), a => a.AccountName);
-        var encounters = RewardDashboardSummary.FortEncounters(_forts, _other, _campBattles)
-            .Where(e => SelectedAccountIds == null || SelectedAccountIds.Contains(e.Source.Receiver)).ToList();
+        var encounters = _encounters.Where(e => SelectedAccountIds == null || SelectedAccountIds.Contains(e.Source.Receiver)).ToList();
         var spends = _apLedger.Spending.GroupBy(s => (s.Receiver, s.Key)).ToDictionary(g => g.Key, g => g.Last());
         ActionPointLedger.Spend? Ap(FortEncounter e) => spends.GetValueOrDefault((e.Source.Receiver, ActionPointLedger.FortKey(e)));
         HealingPotionLedger.Entry? Healing(FortEncounter e) => _healing.Entries.GetValueOrDefault((e.Source.Receiver, HealingPotionLedger.Key(e)));
         // Camps are not part of the healing ledger, so their cost comes from the estimated wounded
         // and the account's resources per healed unit at the time of the camp.
         decimal? Wounded(FortEncounter e) => Healing(e)?.Wounded ?? CampCareEstimates.Wounded(e);
-        decimal? Cost(FortEncounter e) => Healing(e)?.Resources ?? (CampCareEstimates.Wounded(e) is { } wounded ? HealingResourceCosts.Calculate(wounded, _configuration, e.Source.Receiver, e.Source.ReportAtUtc) : null);
+        decimal? Cost(FortEncounter e) => Healing(e) is { Wounded: not null } entry ? entry.Resources
+            : CampCareEstimates.Wounded(e) is { } wounded ? HealingResourceCosts.Calculate(wounded, _configuration, e.Source.Receiver, e.Source.ReportAtUtc) : null;
         string Name(string id) => names.GetValueOrDefault(id, id);
         _totals.ItemsSource = encounters.GroupBy(e => e.Source.Receiver).OrderBy(g => Name(g.Key), StringComparer.CurrentCultureIgnoreCase).Select(g =>
         {
