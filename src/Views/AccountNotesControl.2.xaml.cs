@@ -385,38 +385,6 @@ public partial class AccountNotesControl : UserControl
         BuffImportStatusText.Text = "Deleted buff: " + module.Name;
     }
 
-    private async void ImportBuffs_Click(object sender, RoutedEventArgs e)
-    {
-        var path = ScreenshotDirectory.PickImage("Buffs");
-        if (path is null)
-        {
-            return;
-        }
-
-        SetImportStatus("Reading buff screenshot...", false);
-        try
-        {
-            var result = await BuffImportService.ParseAsync(path);
-            // Manually entered capacity sources are carried into the parsed result before the
-            // empty check and the replacement.
-            BuffImportService.PreserveManualCapacitySources(_account.Buffs, result.Buffs);
-            // A screenshot with no rows leaves the stored buffs untouched instead of wiping them.
-            if (result.Buffs.Economic.Count + result.Buffs.Military.Count == 0)
-            {
-                SetImportStatus("No buff rows were found in that screenshot.", true);
-                return;
-            }
-
-            _account.Buffs = result.Buffs;
-            ViewModel.ScreenshotImported();
-            SetImportStatus($"Imported {result.Buffs.Economic.Count + result.Buffs.Military.Count} buff rows.", false);
-        }
-        catch (Exception ex)
-        {
-            SetImportStatus("Buff import failed: " + Summarize(ex), true);
-        }
-    }
-
     private async void ImportTroops_Click(object sender, RoutedEventArgs e)
     {
         var path = ScreenshotDirectory.PickImage("Troops");
