@@ -460,6 +460,10 @@ public sealed class AccountSettings
     public BuffSetup Buffs { get; set; } = new();
     public TroopRoster Troops { get; set; } = new();
     public ResourceValues Resources { get; set; } = new();
+    public AccountStatistics Statistics { get; set; } = new();
+    /// <summary>Armaments counted from inventory screenshots; they are kept with the equipment.</summary>
+    [JsonIgnore]
+    public List<InventoryItem> ArmamentInventory => Equipment.ArmamentInventory;
     public List<NoteTask> Tasks { get; set; } = [];
     /// <summary>Scheduled future tasks.</summary>
     public List<NoteTask> FutureTasks { get; set; } = [];

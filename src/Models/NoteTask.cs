@@ -269,6 +269,12 @@ public sealed class EquipmentSetup
     [JsonPropertyName("Entries")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public List<EquipmentEntry>? LegacyEntries { get; set; }
+    /// <summary>Equipment counted from inventory screenshots.</summary>
+    public EquipmentInventory Inventory { get; set; } = new();
+    /// <summary>Armaments counted from inventory screenshots.</summary>
+    public List<InventoryItem> ArmamentInventory { get; set; } = new();
+    /// <summary>Time of the first inventory screenshot that added equipment.</summary>
+    public DateTimeOffset? AddedFromScreenshotUtc { get; set; }
 
     /// <summary>
     /// The "set1" key must stay in this list because SelectedSetKey defaults to it.
@@ -311,6 +317,8 @@ public sealed class ArmamentSet
     /// <summary>Scroll, Instrument, Flag, Emblem in display order.</summary>
     public List<ArmamentSlot> Slots { get; set; } = CreateSlots();
     public string Formation { get; set; } = "";
+    /// <summary>Formation skills chosen from the catalog for the formation.</summary>
+    public List<string> FormationSkills { get; set; } = new();
     public DateTimeOffset? LastImportUtc { get; set; }
     public static ArmamentSet CreateDefault() => new();
     public static List<ArmamentSlot> CreateSlots() => [

@@ -33,4 +33,7 @@ public sealed class StockBooking
     public bool Reversed { get; set; }
 
     public decimal Amount => Count * UnitValue;
+
+    /// <summary>The form of a ROK id that AccountId holds: the id without surrounding spaces.</summary>
+    public static string CleanRokId(string rokId) => rokId.Trim();
 }

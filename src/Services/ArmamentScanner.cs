@@ -21,4 +21,6 @@ public sealed class ArmamentInscriptionScan
     /// Holds the inscription image as base64 PNG text; empty when there is none.
     /// </summary>
     public string ImagePngBase64 { get; set; } = "";
+
+    public Models.ArmamentInscription ToModel() => new() { Name = Name, ImagePngBase64 = ImagePngBase64 };
 }

@@ -16,5 +16,10 @@ public enum RokStatisticsScreenType
     Buffs,
     Troops,
     Armaments,
-    Equipment
+    Equipment,
+    Chests,
+    SeriouslyInjured,
+    Trap,
+    /// <summary>A screenshot whose screen was not recognized.</summary>
+    Unknown
 }

@@ -19,5 +19,7 @@ public sealed class TroopScanResult
     /// </summary>
     public long[][] Units { get; set; } = Enumerable.Range(0, 5).Select(_ => new long[4]).ToArray();
     public string[] HighestTierImages { get; set; } = new string[4];
+    /// <summary>The image for a troop type index, or "" when the scan has none for it.</summary>
+    public string HighestTierImage(int index) => HighestTierImages.ElementAtOrDefault(index) ?? "";
     public List<string> Warnings { get; set; } = [];
 }

@@ -22,13 +22,17 @@ public static class TroopScreenshotScanner
         (TroopType.Siege, "iVBORw0KGgoAAAANSUhEUgAAABQAAAAXCAYAAAALHW+jAAAAAXNSR0IArs4c6QAAAARnQU1BAACxjwv8YQUAAAAJcEhZcwAADsMAAA7DAcdvqGQAAAMJSURBVEhLndLfS1NhHMdxbzybSlIYhXXRnRGUBEJ00U2E0U2QQqjT8PfctFygyDKbLX9NnW7nbJqbIumaOtRcuVCny1xNjz8msUwj/5hPPM92jjvHTPHizcbO2et8n+c8CYzWBknV9mMi99jA1JDssfrEEg6Bx6IxkKInBoXkmHxKATxATwnGwXTpAn4UqOX+C2a8GMRDbgY3m4eh1Fol+3kEKEwaBZKf9kMR+363fQRD3zYxFd6nNU4HwdRw4qTHgqk1HNp8a8i3T4OpskBlHUNuxyDuNdmRZx7Fs9E5pOvYk4HKyh6YF1bxfHgGnXMbuF7Pod0bhHN5W5zQs/EbGbpe+vC0OocM1LDINLxDjs2L+2YPHrNjGOF/wM3vYILfo7nXftEm1vdoA4EwkspNFLzTNSkFU8tN6J8LYZzfxQOjk2IkAk3x+2gZ86PE6oZ+dBZDgU3aueJmMOrohLkDn2UTVpiRpTPhdgMLRyBMsWJ2FFWsG0P+LWgdXihL25FY3IqkwldgStrBqC3iy3syvHB4Dy9ouqB3+TC+sQuLPwSlqgnJhQaU2j108rrpFaRV9+JsNYGkRyvnrS8O1LDQuOYxFNykGCm9zAiF2kJLKnqN0t4RjId3o/G70I0vQxmH3urwHIDXarvhWOThXtuhN5McX7bhDEYwsBKBzb8Jm39dBCfD+7SsJqcIpjzrJyBHwYLe93D415BtHMRVdSsFhaNB3qYrFMHExh7FbtSakFnbSa/p3It0dQIaA1lkG/pg8wVhmV9Hi3cFrtUIrLNBdH9cQeeHJXTNLKHbG4CLj8Dw6TusS9uY3PqDbKMTTJVVDnJIKXkDzhekx4bso/PrOs7n1yMxr1FM+UiHvgWeHheyAlfoJ1LL2iQvJoHRRCdkKs1IztfjoqoBV4r1SFE1Rp8cn9qCM/kvcbmgAZeK9EguMkimk4KkKgs9i0xFT/RG2ZGikd8rzFCQ++L2TgqSCwIae0knSUE+jwRFNLqn8j//KwLKUSlI0VOAcWgMjEtcOukwclTCpH8BJIIRTbFLaN4AAAAASUVORK5CYII=")
     ];
 
-    public static TroopScanResult Scan(string path)
+    /// <summary>
+    /// With wholeImage, the whole screenshot is read as the Troop Details window instead of
+    /// searching for the window.
+    /// </summary>
+    public static TroopScanResult Scan(string path, bool wholeImage = false)
     {
         using var source = new Bitmap(path);
         if (source.Width < 900 || source.Height < 500)
             throw new InvalidOperationException("The screenshot is too small. Please use the complete Troop Details screenshot.");
 
-        var dialog = FindDialog(source);
+        var dialog = wholeImage ? new Rectangle(0, 0, source.Width, source.Height) : FindDialog(source);
         if (Environment.GetEnvironmentVariable("ROK_NOTES_OCR_DEBUG") == "1")
             Console.Error.WriteLine($"Troop dialog: {dialog}");
         // The later relative offsets assume a dialog that fills a large share of the screenshot. A
@@ -166,6 +170,15 @@ public static class TroopScreenshotScanner
     /// Looks for the largest connected area of saturated blue, sampled on a 4-pixel grid, and
     /// treats it as the dialog body. Returns Rectangle.Empty when no area is large enough.
     /// </summary>
+    /// <summary>True when the screenshot is large enough and holds a window of the size that Scan accepts.</summary>
+    internal static bool HasDialog(string path)
+    {
+        using var source = new Bitmap(path);
+        if (source.Width < 900 || source.Height < 500) return false;
+        var dialog = FindDialog(source);
+        return dialog.Width >= source.Width * 0.35 && dialog.Height >= source.Height * 0.35;
+    }
+
     private static Rectangle FindDialog(Bitmap source)
     {
         const int step = 4;

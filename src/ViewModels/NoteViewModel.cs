@@ -290,6 +290,7 @@ public sealed partial class NoteViewModel : ObservableObject
         if (Account.Equipment.Sets.All(x => x.Key != key)) return;
         Account.Equipment.SelectedSetKey = key;
         Raise(nameof(ActiveEquipmentSet));
+        Raise(nameof(ActiveEquipmentSelectionKey));
         Raise(nameof(ActiveEquipmentSlots)); RaiseEquipmentFilters(); RaiseEquipmentSummaries(); Raise(nameof(EquipmentLastImportText)); Raise(nameof(ActiveArmamentSlots)); Raise(nameof(ArmamentBonusSummary)); Raise(nameof(ImportedArmamentBonusSummary)); Raise(nameof(InscriptionBonusSummary)); Raise(nameof(ArmamentLastImportText)); Raise(nameof(FormationBonusText));
         changed();
     }
@@ -343,10 +344,12 @@ public sealed partial class NoteViewModel : ObservableObject
 
     public bool EnsureRecurringTasks(DateTimeOffset nowUtc)
     {
+        var openBefore = (Account.Tasks ?? []).Where(task => !task.IsCompleted).Select(task => task.Id).ToHashSet();
         if (!RecurringChecklistService.EnsureTasks(Account, nowUtc, globalDailyTasks))
             return false;
         Refresh();
         changed();
+        NotifyReopenedTasks(openBefore);
         return true;
     }
 

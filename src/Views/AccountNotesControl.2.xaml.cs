@@ -78,7 +78,7 @@ public partial class AccountNotesControl : UserControl
 
     private void EditInscriptionBonus(ArmamentInscription inscription, string stat, InscriptionBonus? previous)
     {
-        var configuration = LoadCatalogConfiguration();
+        var configuration = _catalogConfiguration;
         var dialog = new InscriptionBonusDialog(inscription.Name, stat, previous, configuration) { Owner = Window.GetWindow(this) };
         if (dialog.ShowDialog() != true || dialog.Result is null)
         {
@@ -112,14 +112,14 @@ public partial class AccountNotesControl : UserControl
         menu.Items.Add(selectTransfer);
         selectTransfer.Click += (_, _) =>
         {
-            var window = new FormationSkillCatalogWindow(ViewModel.ActiveEquipmentSet.Formation, LoadCatalogConfiguration()) { Owner = Window.GetWindow(this) };
+            var window = new FormationSkillCatalogWindow(ViewModel.ActiveEquipmentSet.Armaments.Formation, _catalogConfiguration) { Owner = Window.GetWindow(this) };
             if (window.ShowDialog() == true && window.Result is not null)
             {
                 // The catalog choice replaces the whole formation skill list rather than merging
                 // into it.
-                ViewModel.ActiveEquipmentSet.FormationSkills = window.Result.ToList();
-                ViewModel.ActiveEquipmentSet.LastUpdatedUtc = DateTimeOffset.UtcNow;
-                RefreshEquipment();
+                ViewModel.ActiveEquipmentSet.Armaments.FormationSkills = window.Result.ToList();
+                ViewModel.ActiveEquipmentSet.Armaments.LastImportUtc = DateTimeOffset.UtcNow;
+                RefreshAfterImportedDataClear();
             }
         };
         AddTransferMenus(menu, ViewModel.ActiveEquipmentSet, EquipmentTransferKind.Formation, null);
@@ -423,11 +423,11 @@ public partial class AccountNotesControl : UserControl
                 }
             }
 
-            _account.Troops = new TroopStatusSettings
+            _account.Troops = new TroopRoster
             {
                 TotalUnits = result.TotalUnits,
                 TroopPower = result.TroopPower,
-                HighestTierImages = result.HighestTierImages.ToList(),
+                HighestTierImages = result.HighestTierImages.ToArray(),
                 Units = result.Units.Select(tier => tier.ToArray()).ToArray()
             };
             ViewModel.ScreenshotImported();
@@ -481,95 +481,6 @@ public partial class AccountNotesControl : UserControl
         };
     }
 
-    private async void ArmamentSlotImport_Click(object sender, RoutedEventArgs e)
-    {
-        if ((sender as MenuItem)?.CommandParameter is not ArmamentSlotRow row)
-        {
-            return;
-        }
-
-        var path = ScreenshotDirectory.PickImage("Armaments");
-        if (path is null)
-        {
-            return;
-        }
-
-        try
-        {
-            var result = EquipmentAttributesService.Parse(path);
-            if (result.Entries.Count != 1)
-            {
-                ToolDialog.Show(Window.GetWindow(this), "Select a screenshot showing one armament slot.", "Import armament");
-                return;
-            }
-
-            var sequence = result.Entries[0].Sequence;
-            // On the armament side, a slot mismatch or a sequence outside 1 to 3 only asks for
-            // confirmation, and OK replaces the slot anyway. Armor slots refuse a mismatch
-            // outright.
-            if ((sequence is < 1 or > 3 || sequence != row.SlotNumber)
-                && ToolDialog.Show(Window.GetWindow(this), "This screenshot looks like a different slot. Replace this slot anyway?", "Import armament", MessageBoxButton.OKCancel, MessageBoxImage.Warning, new Dictionary<MessageBoxResult, string> { [MessageBoxResult.OK] = "Replace" }) != MessageBoxResult.OK)
-            {
-                return;
-            }
-
-            ViewModel.ActiveEquipmentSet.Armaments.LastImportUtc = DateTimeOffset.UtcNow;
-            var entry = result.Entries[0];
-            row.Slot.Name = entry.Name;
-            row.Slot.Inscriptions = entry.Inscriptions;
-            row.Slot.Attributes = entry.Attributes.ToList();
-            row.Slot.LastImportUtc = entry.LastImportUtc;
-            foreach (var attribute in result.HeaderAttributes
-                .Where(attribute => attribute.StartsWith("Skill points", StringComparison.OrdinalIgnoreCase)))
-            {
-                var with = this.ViewModel.ActiveEquipmentSet.Armaments.SkillPoint(attribute);
-                if (with is not null)
-                {
-                    // The last whitespace-separated token of the header line is taken as the
-                    // value. For example, "Skill points 12" stores "12".
-                    with.Value = attribute.Split()[^1];
-                }
-            }
-
-            foreach (var attribute in result.HeaderAttributes.Where(attribute => !attribute.StartsWith("Skill points", StringComparison.OrdinalIgnoreCase)))
-            {
-                var label = EquipmentAttributesService.AttributeLabel(attribute);
-                // The value is everything after the label plus one separator character. For
-                // example, "Attack 12.5%" with the label "Attack" gives "12.5%".
-                var value = attribute[(label.Length + 1)..].Trim();
-                // A value that cannot be parsed becomes 0. It can still differ from the stored
-                // total and prompt an update.
-                var number = decimal.TryParse(ParsingService.WithDigitSeparatorFix(value), out var parsed) ? parsed : 0m;
-                var current = this.ViewModel.ActiveEquipmentSet.Armaments.Total(label);
-                var percent = value.Contains('%');
-                // A total is skipped when no total exists for the label, when it switches between
-                // percent and flat, or when the value is unchanged. Only same-kind differences
-                // reach the prompt.
-                if (current is null || current.IsPercent != percent || current.Value == number)
-                {
-                    continue;
-                }
-
-                if (ToolDialog.Show(Window.GetWindow(this), $"{label} differs: keep {current.Value} or update to {number}?", "Import armament", MessageBoxButton.OKCancel, MessageBoxImage.Question, new Dictionary<MessageBoxResult, string> { [MessageBoxResult.OK] = "Update" }) != MessageBoxResult.OK)
-                {
-                    continue;
-                }
-
-                current.IsPercent = percent;
-                current.Value = number;
-            }
-
-            ViewModel.ActiveEquipmentSet.Armaments.Formation = result.SetName;
-            ViewModel.ActiveEquipmentSet.Armaments.FormationSkills = result.FormationSkills.ToList();
-            ViewModel.ScreenshotImported();
-            ViewModel.StructuredChanged();
-        }
-        catch (Exception ex)
-        {
-            ToolDialog.Show(Window.GetWindow(this), Summarize(ex), "Import armament");
-        }
-    }
-
     private void ArmamentSlotClear_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as MenuItem)?.CommandParameter is not ArmamentSlotRow row || !row.HasImportedArmament)
@@ -593,65 +504,6 @@ public partial class AccountNotesControl : UserControl
         {
             set.Formation = "";
         }
-        RefreshAfterImportedDataClear();
-    }
-
-    private async void EquipmentSlotImport_Click(object sender, RoutedEventArgs e)
-    {
-        if ((sender as MenuItem)?.CommandParameter is not EquipmentSlotRow row)
-        {
-            return;
-        }
-
-        var path = ScreenshotDirectory.PickImage("Armör");
-        if (path is null)
-        {
-            return;
-        }
-
-        // Parsing runs off the UI thread. Unlike the armament import, a parse failure here is not
-        // caught.
-        var result = await Task.Run(() => EquipmentAttributesService.Parse(path));
-        if (result.Entries.Count != 1)
-        {
-            ToolDialog.Show(Window.GetWindow(this), "Select a screenshot showing one armor slot.", "Import armor");
-            return;
-        }
-
-        var sequence = result.Entries[0].Sequence;
-        // Armor screenshots must carry sequence 4 to 7 and match this row's slot. There is no
-        // override, unlike armament slots.
-        if (sequence is < 4 or > 7 || sequence != row.SlotNumber)
-        {
-            ToolDialog.Show(Window.GetWindow(this), "This screenshot looks like a different slot. Select the visible slot's own screenshot.", "Import armor");
-            return;
-        }
-        // Confirmation is asked only when the slot already holds imported values; an empty slot is
-        // filled without asking.
-        if (row.Entry.LastImportUtc is not null
-            && ToolDialog.Show(Window.GetWindow(this), "Replace the stored armor values for this slot?", "Replace armor", MessageBoxButton.OKCancel, MessageBoxImage.Warning, new Dictionary<MessageBoxResult, string> { [MessageBoxResult.OK] = "Replace" }) != MessageBoxResult.OK)
-        {
-            return;
-        }
-
-        var entry = result.Entries[0];
-        row.Entry.Code = entry.Code;
-        row.Entry.Details = entry.Details;
-        row.Entry.HasSpecialTalent = entry.HasSpecialTalent;
-        row.Entry.IconicLevel = entry.IconicLevel;
-        row.Entry.Name = entry.Name;
-        row.Entry.ImagePngBase64 = entry.ImagePngBase64;
-        row.Entry.Attributes = entry.Attributes.ToList();
-        row.Entry.IconicAttributes = entry.IconicAttributes.ToList();
-        row.Entry.SpecialTalentType = entry.SpecialTalentType;
-        row.Entry.SetName = entry.SetName;
-        // Set bonuses are copied into new EquipmentSetBonus objects so the slot does not hold the
-        // parse result's bonus objects.
-        row.Entry.SetBonuses = entry.SetBonuses.Select(bonus => new EquipmentSetBonus { Title = bonus.Title, Attribute = bonus.Attribute }).ToList();
-        row.Entry.LastImportUtc = entry.LastImportUtc;
-        // The set's import time is the latest remaining slot import. Max over nullable values
-        // ignores nulls and gives null when no slot has been imported.
-        ViewModel.ActiveEquipmentSet.LastEquipmentImportUtc = ViewModel.ActiveEquipmentSet.Entries.Max(item => item.LastImportUtc);
         RefreshAfterImportedDataClear();
     }
 
@@ -685,7 +537,7 @@ public partial class AccountNotesControl : UserControl
     {
         // Without a bound backend account, daily tasks cannot be created from this device, so the
         // user is pointed to copying instead.
-        if (string.IsNullOrWhiteSpace(_account.BoundBackendAccountId))
+        if (string.IsNullOrWhiteSpace(_account.SyncId))
         {
             ToolDialog.Show(
                 Window.GetWindow(this),
@@ -696,33 +548,39 @@ public partial class AccountNotesControl : UserControl
             return;
         }
 
-        var request = new DailyTaskCreationRequest
-        {
-            Tasks = DailyTasks()
-                .Where(item => item.Selected)
-                .Select(item => item.Template)
-                .ToList()
-        };
+        var templates = DailyTasks()
+            .Where(item => item.Selected)
+            .Select(item => item.Template)
+            .ToList();
 
-        // Nothing is sent when no template is selected, and Min and Max below would throw on an
-        // empty list.
-        if (request.Tasks.Count == 0)
+        // Nothing is sent when no template is selected.
+        if (templates.Count == 0)
             return;
 
-        var today = DateTime.Now.Date;
-        var first = request.Tasks.Min(task => GameSchedule.LocalDay(AccountDailySchedule.DailyRecurrence(task)));
-        var last = request.Tasks.Max(task => GameSchedule.LocalDay(AccountDailySchedule.DailyRecurrence(task)));
-        // A first or last day that is already past is replaced with TaskDateRange.DefaultEnd
-        // rather than a past date.
-        request.FirstOccurrence = first < today ? TaskDateRange.DefaultEnd : first;
-        request.DueDateTime = last < today ? TaskDateRange.DefaultEnd : last;
-        await DailyTaskCreator.CreateAsync(request);
+        // Each template goes to the host as one daily task for this account, in the form the task
+        // dialog builds; a daily task without an alarm has an empty schedule.
+        foreach (var template in templates)
+            await _createDailyTasks(_account, new DailyTaskCreationRequest(template.Text, true, false, false, false, false, DailyTaskKind.Daily, template.KeepCompletedVisible, false, new TaskSchedule()));
         ToolDialog.Show(Window.GetWindow(this), "Applied to this account.", "Create tasks", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
+    /// <summary>The checklist tasks, each with whether it is selected in the checklist.</summary>
+    private IEnumerable<(bool Selected, NoteTask Template)> DailyTasks() =>
+        ViewModel.Tasks.Select(task => (DailyTaskList.SelectedItems.Contains(task), task));
+
+    /// <summary>Shows an import result in the status line; errors in orange red.</summary>
+    private void SetImportStatus(string text, bool error)
+    {
+        ImportStatusText.Foreground = error ? Brushes.OrangeRed : Brushes.LightGreen;
+        ImportStatusText.Text = text;
+    }
+
+    /// <summary>The innermost error message, which names the actual cause.</summary>
+    private static string Summarize(Exception exception) => exception.GetBaseException().Message;
+
     private void AddFutureTask_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new TaskCreationWindow(_account, includeFuture: true) { Owner = Window.GetWindow(this) };
+        var dialog = new TaskCreationWindow(_account, true) { Owner = Window.GetWindow(this) };
         if (dialog.ShowDialog() == true && dialog.FutureRequest is { } request)
         {
             _createFutureTasks(_account, request);

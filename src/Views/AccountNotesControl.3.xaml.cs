@@ -118,9 +118,9 @@ namespace RokAccountNotes.Views
                 CommanderTalentImport_Click(button, new RoutedEventArgs());
         }
 
-        private async void CommanderTalentImport_Click(object sender, RoutedEventArgs e)
+        private void CommanderTalentImport_Click(object sender, RoutedEventArgs e)
         {
-            await ImportCommanderTalentsAsync();
+            AttachCommanderTalent_Click(sender, e);
         }
 
         private void CommanderTalentClear_Click(object sender, RoutedEventArgs e)
@@ -359,6 +359,16 @@ namespace RokAccountNotes.Views
             _dailyTaskDropTarget = null;
         }
 
+        private Point _dailyTaskDragStart;
+
+        /// <summary>The nearest visual ancestor of the given type, starting with the element itself.</summary>
+        private static T? FindAncestor<T>(DependencyObject? element) where T : DependencyObject
+        {
+            while (element is not null and not T)
+                element = element is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
+            return element as T;
+        }
+
         private static bool IsTaskDragHandle(DependencyObject? source)
             => string.Equals(FindAncestor<TextBlock>(source)?.Tag as string, "TaskDragHandle", StringComparison.Ordinal);
 
@@ -458,7 +468,7 @@ namespace RokAccountNotes.Views
 
         private async Task RefreshEquipmentReferencesAsync()
         {
-            _ = await ReferenceIconStore.SynchronizeAsync();
+            if (!await ReferenceIconStore.SynchronizeAsync()) return;
             ViewModel.ScreenshotImported();
             UpdateEquipmentTabs();
         }

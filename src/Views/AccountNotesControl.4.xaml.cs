@@ -15,7 +15,7 @@ public partial class AccountNotesControl : UserControl
     private void ApplyScreenshotResult(RokScreenshotImportResult result)
     {
         // Any screen type other than Resources is treated as a speed-up screen.
-        if (result.ScreenType == ScreenType.Resources)
+        if (result.ScreenType == RokStatisticsScreenType.Resources)
         {
             // Each resource reads two keys, "<Name>.FromItems" and "<Name>.Total". For example,
             // "Food.Total" goes to the Food amount's Total.

@@ -43,7 +43,7 @@ public partial class AccountNotesControl : UserControl
         // The booking window's callback marks the data changed and reloads reward balances after a
         // booking.
         item.Click += (_, _) => new StockBookingWindow(_catalogConfiguration, account.RokId.Trim(), speedups,
-            () => { StructuredChanged(); ViewModel!.RefreshRewardBalances(); })
+            () => { ViewModel!.StructuredChanged(); ViewModel!.RefreshRewardBalances(); })
         { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 
@@ -108,9 +108,9 @@ public partial class AccountNotesControl : UserControl
             return;
 
         if (menu.DataContext is EquipmentSlotRow)
-            EquipmentSlotImport_Click(button, new RoutedEventArgs());
+            AttachEquipmentSlotButton_Click(button, new RoutedEventArgs());
         else if (menu.DataContext is ArmamentSlotRow)
-            ArmamentSlotImport_Click(button, new RoutedEventArgs());
+            AttachArmamentSlotButton_Click(button, new RoutedEventArgs());
     }
 
     private void SetInscriptionBonusType_Click(object sender, RoutedEventArgs e)

@@ -19,7 +19,7 @@ public partial class AccountNotesControl : UserControl
             return;
         }
         var set = ViewModel.ActiveEquipmentSet;
-        var entry = set.Entries.FirstOrDefault(x => x.SlotKey == slotKey);
+        var entry = set.Entries.FirstOrDefault(x => x.Key == slotKey);
         if (entry is null)
         {
             return;
@@ -112,7 +112,7 @@ Add another overlapping screenshot, or process the screenshots collected so far.
             entry.HasSpecialTalent = !string.IsNullOrWhiteSpace(scan.SpecialTalentType);
             // The level is "" when the scan has no iconic attributes. Otherwise it is the highest
             // maximum level, so levels 3 and 5 give "5".
-            entry.IconicLevel = scan.IconicAttributes.Count == 0 ? "" : scan.IconicAttributes.Max(a => a.MaterializeMaximumLevel).ToString();
+            entry.IconicLevel = scan.IconicAttributes.Count == 0 ? "" : scan.IconicAttributes.Max(a => a.IconicLevel).ToString();
             entry.SetName = scan.SetName;
             entry.SetBonuses = scan.SetBonuses;
             entry.LastImportUtc = DateTimeOffset.UtcNow;
@@ -154,8 +154,7 @@ Add another overlapping screenshot, or process the screenshots collected so far.
             BuffImportStatusText.Text = "";
             // Text recognition runs off the UI thread so the window keeps responding. Modules keep
             // the order of the selected paths.
-            var modules = await Task.Run(() => selection.Paths
-                .Select(path => BuffScreenshotScanner.ScanModules(path)).ToArray());
+            var modules = await Task.Run(() => BuffScreenshotScanner.Scan(selection.Paths));
             var summary = BuffImportService.Apply(_account, modules, DateTimeOffset.UtcNow);
             ViewModel.Refresh();
             DataContext = null;
@@ -227,7 +226,7 @@ Add another overlapping screenshot, or process the screenshots collected so far.
             return;
         }
         var set = ViewModel.ActiveEquipmentSet.Armaments;
-        var slot = set.Slots.FirstOrDefault(x => x.SlotKey == slotKey);
+        var slot = set.Slots.FirstOrDefault(x => x.Key == slotKey);
         if (slot is null)
         {
             return;

@@ -25,7 +25,7 @@ namespace RokAccountNotes.Views
             {
                 // ToList makes all OCR parsing run inside Task.Run, off the UI thread, rather than
                 // lazily during the loops below.
-                var results = await Task.Run(() => selection.Paths.Select(RefinementStatisticsParser.Parse).ToList());
+                var results = await Task.Run(() => selection.Paths.Select(RokStatisticsScreenshotService.Scan).ToList());
                 // When several screenshots share a screen type, only the last one in selection
                 // order is kept, so a later shot replaces an earlier one.
                 var latest = results.GroupBy(r => r.ScreenType).Select(g => g.Last()).ToList();

@@ -28,6 +28,7 @@ public partial class AccountNotesControl : UserControl
     private NoteTask? _draggedDailyTask;
     private ListBoxItem? _dailyTaskDropTarget;
     private (int Auxiliary1, int Auxiliary2)? _loadingEquipmentPair;
+    private System.Windows.Threading.DispatcherTimer? _recurringTaskTimer;
     public NoteViewModel ViewModel { get; }
 
     public event Action<int>? SectionChanged;
@@ -113,7 +114,7 @@ public partial class AccountNotesControl : UserControl
             speedupRow.Children.Add(history);
             speedingContent.Children.Insert(speedupGridIndex, speedupRow);
         }
-        ViewModel.ArmamentReferenceProvider = RokStatisticsImport.ArmamentReferenceText;
+        ViewModel.ArmamentReferenceProvider = () => RokStatisticsImport.ArmamentReferenceText(account, _catalogConfiguration);
         ViewModel.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(NoteViewModel.ActiveEquipmentSelectionKey))
@@ -159,6 +160,28 @@ public partial class AccountNotesControl : UserControl
             ViewModel.TaskDesktopNotificationRequested -= NotifyDailyTaskDue;
             _recurringTaskTimer?.Stop();
         };
+    }
+
+    /// <summary>Expands or collapses the expander that holds the element.</summary>
+    private static void SetExpanderExpanded(FrameworkElement element, bool expanded)
+    {
+        DependencyObject? parent = element;
+        while (parent is not null and not Expander) parent = LogicalTreeHelper.GetParent(parent);
+        if (parent is Expander expander) expander.IsExpanded = expanded;
+    }
+
+    /// <summary>Applies the commander catalog again after the catalog window saved a change.</summary>
+    private void LoadCommanderCatalog()
+    {
+        CommanderSkillImages.Initialize(_catalogConfiguration);
+        CommanderSkillCatalog.Attach(_account!, _catalogConfiguration);
+        RefreshAfterImportedDataClear();
+        MarchOverview.Refresh();
+    }
+
+    private void NotifyDailyTaskDue(NoteTask task)
+    {
+        ToolDialog.Show(Window.GetWindow(this), $"{task.Text} is due again.", _account?.AccountName ?? "Checklist", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private void AuxiliarySkill_Click(object sender, RoutedEventArgs e)
@@ -332,8 +355,8 @@ public partial class AccountNotesControl : UserControl
                 ViewModel.ApplySpeedups(parsed);
                 // Computed values are refreshed only when TryAdd reports that a history point was
                 // stored.
-                if (RokAccountNotes.Services.SpeedupHistory.TryAdd(ViewModel.Account, parsed, ViewModel.RokId))
-                    ViewModel.RefreshComputedValues();
+                if (RokAccountNotes.Services.SpeedupHistory.TryAdd(_catalogConfiguration, parsed, ViewModel.RokId))
+                    ViewModel.RefreshRewardBalances();
                 ViewModel.SetLastImported("Speedups", DateTimeOffset.Now);
                 _screenshotImported?.Invoke(RokStatisticsScreenType.Speedups);
                 return;
@@ -364,14 +387,12 @@ public partial class AccountNotesControl : UserControl
             }
             if (kind == "Buffs")
             {
-                BuffCatalog.Initialize(_catalogConfiguration, Services.Ocr.GetText);
-                BuffCatalog.Attach(_account!, _catalogConfiguration);
-                var imported = paths.Select(importPath => BuffCatalog.ApplyImage(_account!, importPath)).ToList();
-                var parsed = imported.Select(item => item.Parsed).ToList();
-                BuffCatalog.Refresh();
-                BuffImportStatusText.Text = $"Last import used {imported.Sum(item => item.ActiveAdded)} effects from {Services.Ocr.GetActiveText(paths).Length + Services.Ocr.GetCultivateText(paths).Length + Services.Ocr.GetSitDownText(paths).Length} screenshot(s)";
+                // The buff scanner and the buff import are shared with ImportBuffs_Click.
+                var summary = BuffImportService.Apply(_account!, BuffScreenshotScanner.Scan(paths), DateTimeOffset.UtcNow);
+                ViewModel.ScreenshotImported();
+                BuffImportStatusText.Text = $"Last import used {summary.Updated} effects from {paths.Count} screenshot(s)";
                 _screenshotImported?.Invoke(RokStatisticsScreenType.Buffs);
-                MessageBox.Show($"Imported {imported.Sum(item => item.Added)} new buff effects. Expedited buffs added: {imported.Sum(item => item.Expedited)}.{Environment.NewLine}{Environment.NewLine}{string.Join(Environment.NewLine, imported.Select(item => $"• {item.Added} new {item.Label} from {System.IO.Path.GetFileName(item.Path)}"))}{(parsed.Any(item => item.Unknown > 0) ? Environment.NewLine + Environment.NewLine + $"{parsed.Sum(item => item.Unknown)} unknown naturally sorted effect rows were left in Stories with {parsed.Sum(item => item.Updated)} category updates." : "")}", "Buffs imported", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show($"Imported {summary.Updated} buff effects. Headlines added: {summary.HeadlinesAdded}. Incomplete: {summary.Rejected}.", "Buffs imported", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             ViewModel.ApplyStatistics(RokStatisticsImport.ParseGeneralInfo(Services.Ocr.GetText(paths)));
@@ -477,7 +498,7 @@ public partial class AccountNotesControl : UserControl
             foreach (EquipmentSet target in _account!.Equipment.Sets.Where(set => !ReferenceEquals(set, source)))
             {
                 var item = new MenuItem { Header = target.Label };
-                item.Click += (_, _) => TransferEquipment(source, target, kind, key, move);
+                item.Click += (_, _) => CopyOrMoveToSet(source, target, kind, key, move);
                 parent.Items.Add(item);
             }
             menu.Items.Add(parent);
