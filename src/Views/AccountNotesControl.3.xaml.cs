@@ -361,7 +361,7 @@ namespace RokAccountNotes.Views
 
         private Point _dailyTaskDragStart;
 
-        /// <summary>The nearest visual ancestor of the given type, starting with the element itself.</summary>
+        /// <summary>The nearest ancestor of the given type, starting with the element itself.</summary>
         private static T? FindAncestor<T>(DependencyObject? element) where T : DependencyObject
         {
             while (element is not null and not T)
