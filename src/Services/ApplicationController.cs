@@ -872,10 +872,10 @@ public sealed class ApplicationController : ISettingsActions, IDisposable
                 var due = _settings.Current.Accounts
                     .SelectMany(account => account.Alarms.Where(alarm => alarm.DueAtUtc <= DateTimeOffset.UtcNow)
                         .Select(alarm => (Location: account.AccountName, account.KingdomId, Alarm: alarm,
-                            Complete: () => CompleteAlarm(account, alarm))))
+                            Complete: new Action(() => CompleteAlarm(account, alarm)))))
                     .Concat(_settings.Current.FarmAlarms.Where(item => item.Alarm.DueAtUtc <= DateTimeOffset.UtcNow)
-                        .Select(item => ("Farm: " + item.FarmName, FarmKingdomId(item.FarmRokId), item.Alarm,
-                            new Action(() => CompleteFarmAlarm(item)))))
+                        .Select(item => (Location: "Farm: " + item.FarmName, KingdomId: FarmKingdomId(item.FarmRokId), item.Alarm,
+                            Complete: new Action(() => CompleteFarmAlarm(item)))))
                     .OrderBy(item => item.Alarm.DueAtUtc).ToList();
                 if (due.Count > 0)
                 {
