@@ -192,7 +192,11 @@ public sealed class WorkspaceWindow : Window
         SelectAccount(slot);
         var control = _accounts.FirstOrDefault(item => item.ViewModel.Account.Slot == slot);
         if (control is null) return;
-        if (target.SectionIndex is { } section) control.SelectSection(section);
+        // The dashboard numbers its sections 1 (marches), 2 (statistics, or a march's equipment set
+        // when a set key comes with it), 3 (checklist) and 4 (to-dos); the control counts Buffs,
+        // Troops, Commanders, Equipment, Resources, Checklist and To-dos from 0.
+        if (target.SectionIndex is { } section)
+            control.SelectSection(section switch { 1 => 2, 2 => target.EquipmentSetKey is null ? 4 : 3, 3 => 5, 4 => 6, _ => section });
         if (target.EquipmentSetKey is { } key) control.SelectEquipmentSet(key);
     }
 
