@@ -563,11 +563,11 @@ public static partial class EquipmentScreenshotScanner
     [GeneratedRegex(@"^(?<name>.+?)\s+Set\s*[({]\s*\d+\s*/\s*\d+\s*[)}]", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex SetNameRegex();
     [GeneratedRegex(@"(?<pieces>[246])\s*pieces?\s*:\s*(?<label>.+?)\s*\+?\s*(?<value>\d+(?:[.,]\d+)?)\s*(?<unit>%)?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex SetBonusRegex();
     private static InvalidOperationException IncompleteIconics() => new("ROK Notes could not read all unlocked Iconic tiers. Nothing was imported. Please capture the complete equipment details again.");
-    internal static void ValidateReplacement(EquipmentEntry target, EquipmentScanResult scan, bool userFinishedCollection = false)
+    internal static void ValidateReplacement(EquipmentEntry target, EquipmentScanResult scan, bool confirmUncertain = false)
     {
         // An incomplete scan is allowed only when the user has confirmed that collection is
         // finished.
-        if (scan.RequiresContinuation && !userFinishedCollection) throw new InvalidOperationException("The equipment description is still incomplete. Nothing was imported.");
+        if (scan.RequiresContinuation && !confirmUncertain) throw new InvalidOperationException("The equipment description is still incomplete. Nothing was imported.");
         if (string.IsNullOrWhiteSpace(scan.Name) || scan.Attributes.Count == 0 && scan.IconicAttributes.Count == 0 && string.IsNullOrWhiteSpace(scan.EquipmentDescription))
             throw new InvalidOperationException("No usable equipment data was recognized. Nothing was imported.");
         // For the same item name, every saved tier level must reappear in the scan. A different

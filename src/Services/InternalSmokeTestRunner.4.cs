@@ -10,7 +10,7 @@ internal static partial class InternalSmokeTestRunner
 {
     private static void TestMarchTroopSelection()
     {
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var pairing = account.Commanders.Openfield[0];
         pairing.PrimaryCommander = "Primary";
         var set = account.Equipment.Sets.Single(set => set.Key == "set1");
@@ -120,7 +120,7 @@ internal static partial class InternalSmokeTestRunner
         Assert(MarchStatsCalculator.GreenBonus(216m, 3m, 100m) == 222m, "flat base defense must be applied before percentages");
         Assert(MarchStatsCalculator.GreenBonus(216m, 0m, 0m) == 0m, "no bonuses must yield zero green bonus");
         Assert(MarchStatsCalculator.GreenBonus(216m, 3m, 0m) == 3m, "flat base bonuses must be included in the green value");
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var pairing = account.Commanders.Openfield[0];
         pairing.PrimaryCommander = "Primary";
         pairing.SecondaryCommander = "Secondary";
@@ -202,7 +202,7 @@ internal static partial class InternalSmokeTestRunner
         const int attack = 220, defense = 216, health = 212, speed = 70;
         // The stat checks run first so that a broken calculator fails before an image is rendered.
         TestMarchStats();
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var pairing = account.Commanders.Openfield[0];
         foreach (var entry in MarchVisibilityService.Entries(account))
         {
@@ -285,7 +285,7 @@ internal static partial class InternalSmokeTestRunner
         RecurringChecklistService.EnsureFarmTasks(farm, state, now.AddHours(50));
         Assert(!chest.IsCompleted && !state.GoldenChestTimerStarted, "legacy completed chest without a deadline must become visible without inventing its collection time");
 
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var ownerState = account.RecurringChecklist;
         ownerState.GoldenChestTimerStarted = true;
         ownerState.GoldenChestNextDueUtc = now.AddSeconds(1);
@@ -381,7 +381,7 @@ internal static partial class InternalSmokeTestRunner
             HighestTierImages = scan.HighestTierImages
         }))!;
         Assert(roster.HighestTierImages.SequenceEqual(scan.HighestTierImages), "troop portraits must survive saving");
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         account.Troops = roster;
         RenderAccountPreview(account, output, 1);
     }

@@ -12,7 +12,7 @@ internal static partial class InternalSmokeTestRunner
     /// Runs every scenario in sequence on one thread; each Assert guards one behaviour, and later
     /// blocks reuse objects built earlier, so reordering steps changes what is tested.
     /// </summary>
-    private static async Task RunAsync()
+    public static async Task RunAsync()
     {
         TestNestedMouseWheel();
         TestWorkspacePlacement();
@@ -148,10 +148,10 @@ internal static partial class InternalSmokeTestRunner
         var hidden = new DailyTaskDefinition { Text = "Visible completed" };
         settingsModel.RecurringChecklist.CustomDailyTasks.Add(hidden);
         RecurringChecklistService.EnsureTasks(settingsModel, DateTimeOffset.UtcNow);
-        var dailyTask = settingsModel.Tasks.Single(task => task.RecurrenceKey == RecurringChecklistService.Key(hidden));
+        var dailyTask = settingsModel.Tasks.Single(task => task.RecurrenceKey == hidden.Key);
         dailyTask.IsCompleted = true;
         Assert(RecurringChecklistService.Complete(settingsModel, dailyTask, DateTimeOffset.UtcNow), "recurring task should complete");
-        Assert(settingsModel.Tasks.Single(task => task.RecurrenceKey == RecurringChecklistService.Key(hidden)).IsCompleted, "completed task state must remain available for the account-level visibility toggle");
+        Assert(settingsModel.Tasks.Single(task => task.RecurrenceKey == hidden.Key).IsCompleted, "completed task state must remain available for the account-level visibility toggle");
 
         // Unchecking requires both the task flag and the stored completion to be reset before
         // EnsureTasks; otherwise the daily key would reappear as completed.
@@ -210,7 +210,7 @@ internal static partial class InternalSmokeTestRunner
         var deletableDefinition = new DailyTaskDefinition { Text = "Delete permanently" };
         deletionAccount.RecurringChecklist.CustomDailyTasks.Add(deletableDefinition);
         RecurringChecklistService.EnsureTasks(deletionAccount, DateTimeOffset.UtcNow);
-        var deletableTask = deletionAccount.Tasks.Single(task => task.RecurrenceKey == RecurringChecklistService.Key(deletableDefinition));
+        var deletableTask = deletionAccount.Tasks.Single(task => task.RecurrenceKey == deletableDefinition.Key);
         RecurringChecklistService.DeletePermanently(deletionAccount, deletableTask);
         RecurringChecklistService.EnsureTasks(deletionAccount, DateTimeOffset.UtcNow.AddDays(1));
         Assert(deletionAccount.Tasks.All(task => !string.Equals(task.Text, deletableDefinition.Text, StringComparison.OrdinalIgnoreCase)),
@@ -248,9 +248,9 @@ internal static partial class InternalSmokeTestRunner
         // merge cards, so three notifications become two cards.
         Assert(NotificationCenterControl.CountDisplayGroups(new[]
         {
-            new WebsiteNotification(1, "100", "One", "alarm", "Same message"),
-            new WebsiteNotification(2, "200", "Two", "alarm", "Same message"),
-            new WebsiteNotification(3, "300", "Three", "alarm", "Different message")
+            new WebsiteNotification(1, "100", "One", "alarm", "Same message", "", "", ""),
+            new WebsiteNotification(2, "200", "Two", "alarm", "Same message", "", "", ""),
+            new WebsiteNotification(3, "300", "Three", "alarm", "Different message", "", "", "")
         }) == 2, "only notifications with exactly matching messages may share a card");
 
         var materialState = new MaterialCalculatorState { Required = [1, 0, 0, 0] };
@@ -477,14 +477,14 @@ internal static partial class InternalSmokeTestRunner
         // chest is left out because it follows its own countdown instead of the date.
         var rolloverAccount = AccountSettings.Create(12, RokInstanceType.Normal, null, "#FFFFFFFF");
         RecurringChecklistService.EnsureTasks(rolloverAccount, new DateTimeOffset(2026, 8, 29, 23, 55, 0, TimeSpan.Zero));
-        foreach (var task in rolloverAccount.Tasks.Where(task => task.Recurrence == RecurrenceKind.Daily
+        foreach (var task in rolloverAccount.Tasks.Where(task => task.Recurrence == ChecklistRecurrence.Daily
                                                                  && task.RecurrenceKey != "golden-equipment-chest"))
         {
             task.IsCompleted = true;
             RecurringChecklistService.Complete(rolloverAccount, task, new DateTimeOffset(2026, 8, 29, 23, 56, 0, TimeSpan.Zero));
         }
         RecurringChecklistService.EnsureTasks(rolloverAccount, new DateTimeOffset(2026, 8, 30, 0, 0, 0, TimeSpan.Zero));
-        Assert(rolloverAccount.Tasks.Where(task => task.Recurrence == RecurrenceKind.Daily
+        Assert(rolloverAccount.Tasks.Where(task => task.Recurrence == ChecklistRecurrence.Daily
                                                    && task.RecurrenceKey != "golden-equipment-chest")
                    .All(task => !task.IsCompleted),
             "every active account daily checklist must reset at the UTC date boundary");
@@ -494,14 +494,14 @@ internal static partial class InternalSmokeTestRunner
         // Farm completion is set only on the tasks themselves; the 23:56 call stores that state,
         // so the midnight call can reset it without any farm UI being opened.
         RecurringChecklistService.EnsureFarmTasks(farm, rolloverFarmState, new DateTimeOffset(2026, 8, 29, 23, 55, 0, TimeSpan.Zero));
-        foreach (var task in farm.Checklist.Where(task => task.Recurrence == RecurrenceKind.Daily
+        foreach (var task in farm.Checklist.Where(task => task.Recurrence == ChecklistRecurrence.Daily
                                                           && task.RecurrenceKey != "golden-equipment-chest"))
         {
             task.IsCompleted = true;
         }
         RecurringChecklistService.EnsureFarmTasks(farm, rolloverFarmState, new DateTimeOffset(2026, 8, 29, 23, 56, 0, TimeSpan.Zero));
         RecurringChecklistService.EnsureFarmTasks(farm, rolloverFarmState, new DateTimeOffset(2026, 8, 30, 0, 0, 0, TimeSpan.Zero));
-        Assert(farm.Checklist.Where(task => task.Recurrence == RecurrenceKind.Daily
+        Assert(farm.Checklist.Where(task => task.Recurrence == ChecklistRecurrence.Daily
                                              && task.RecurrenceKey != "golden-equipment-chest")
                    .All(task => !task.IsCompleted),
             "every farm daily checklist must reset at the UTC date boundary without opening the Farms tab");

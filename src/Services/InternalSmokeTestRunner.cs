@@ -236,9 +236,9 @@ internal static partial class InternalSmokeTestRunner
             Line("+1% +0.5%", 80), Line("Vv Wily", 100),
             Line("10% chance to reduce damage by 5% (+1.5%). Cooldown: 5 seconds.", 120),
         };
-        // Passing locked: true keeps the grey-band check active, which the later tier III tests
-        // rely on.
-        var attributes = EquipmentScreenshotScanner.ParseIconicAttributes(rows, iconicPage, locked: true);
+        // Passing hasSpecialTalent: true reads a tier's second number as its special talent value,
+        // which the tier III and IV checks below rely on.
+        var attributes = EquipmentScreenshotScanner.ParseIconicAttributes(rows, iconicPage, hasSpecialTalent: true);
         Assert(attributes.Select(a => a.IconicLevel).SequenceEqual([1, 2, 3, 4, 5]),
             "normalized markers and Vv must retain all five iconic tiers");
         Assert(attributes[2].Value == 500m && attributes[2].SpecialTalentValue == 150m,
@@ -271,20 +271,20 @@ internal static partial class InternalSmokeTestRunner
             "an unfinished multi-page import must never be saved");
 
         MustReject(() => EquipmentScreenshotScanner.ParseIconicAttributes(
-            [rows[0], Line("III Unit Capacity +500", 45)], iconicPage, locked: true),
+            [rows[0], Line("III Unit Capacity +500", 45)], iconicPage, hasSpecialTalent: true),
             "a genuinely missing tier must reject the scan, not return a truncated success");
 
         MustReject(() => EquipmentScreenshotScanner.ParseIconicAttributes(
-            [rows[0], Line("II Cavalry Health unreadable", 25)], iconicPage, locked: true),
+            [rows[0], Line("II Cavalry Health unreadable", 25)], iconicPage, hasSpecialTalent: true),
             "unreadable numeric attributes must reject the scan");
 
         using (var graphics = Graphics.FromImage(iconicPage))
             graphics.FillRectangle(Brushes.LightGray, 0, 41, 300, 20);
         // With the greyed tier last, the scan succeeds with two tiers; the rejection below shows
         // the same grey tier is fatal once unlocked tiers follow it.
-        Assert(EquipmentScreenshotScanner.ParseIconicAttributes(rows[..3], iconicPage, locked: true).Count == 2,
+        Assert(EquipmentScreenshotScanner.ParseIconicAttributes(rows[..3], iconicPage, hasSpecialTalent: true).Count == 2,
             "locked grey tier III must not be imported");
-        MustReject(() => EquipmentScreenshotScanner.ParseIconicAttributes(rows, iconicPage, locked: true),
+        MustReject(() => EquipmentScreenshotScanner.ParseIconicAttributes(rows, iconicPage, hasSpecialTalent: true),
             "unreadable tier followed by unlocked tiers must fail");
 
         // A partial manual scan is data loss even after explicit acknowledgement.
@@ -321,7 +321,7 @@ internal static partial class InternalSmokeTestRunner
         // The target bitmap is blank white, so the two rows only count as unlocked if the parser
         // reads each row's own Page rather than the bitmap passed in.
         Assert(EquipmentScreenshotScanner.ParseIconicAttributes(
-                [rows[0] with { Page = iconicPage }, rows[1] with { Page = iconicPage }], corruptedFirstHeader, locked: true).Count == 2,
+                [rows[0] with { Page = iconicPage }, rows[1] with { Page = iconicPage }], corruptedFirstHeader, hasSpecialTalent: true).Count == 2,
             "merged iconic headers must retain the screenshot used for unlocked-tier detection");
 
         // A different item name marks the scan as a new item, so fewer tiers than the saved entry
@@ -370,7 +370,7 @@ internal static partial class InternalSmokeTestRunner
             "original marker strokes must distinguish I, II and III regardless of OCR text");
         // A second "II" after tier II must fail instead of being renumbered as tier III.
         MustReject(() => EquipmentScreenshotScanner.ParseIconicAttributes(
-            [rows[0], rows[1], Line("II Unit Capacity +500", 25)], iconicPage, locked: true),
+            [rows[0], rows[1], Line("II Unit Capacity +500", 25)], iconicPage, hasSpecialTalent: true),
             "a duplicate tier must never be promoted to the expected next tier");
     }
 
