@@ -161,9 +161,9 @@ internal static partial class InternalSmokeTestRunner
             "equipment, applicable museums and primary talents must contribute; obsolete imported skills must not");
         Assert(result.Bonuses.Where(b => b.Stat == "Defense" && !b.Percent).Sum(b => b.Value) == 3m,
             "iconic base values must remain separate");
-        // Testudo contributes healing received 0.25 but not its shielded damage reduction, since
+        // Testudo contributes healing received 2.5 but not its shielded damage reduction, since
         // that part is conditional.
-        Assert(result.Bonuses.Any(b => b.Stat == "Healing Received" && b.Value == .25m) &&
+        Assert(result.Bonuses.Any(b => b.Stat == "Healing Received" && b.Value == 2.5m) &&
                result.Bonuses.All(b => b.Stat != "Damage Taken"),
             "Testudo healing must count but shield-only damage reduction must not");
         Assert(!result.Bonuses.Any(b => b.Source.StartsWith("Skill ·")),
@@ -325,7 +325,7 @@ internal static partial class InternalSmokeTestRunner
     private static void TestEquipmentTransfers()
     {
         // Formation lookup trims spaces, ignores case and strips a trailing "Formation".
-        Assert(FormationCatalog.Descriptions.Count == 14, "all 14 formations must be present");
+        Assert(FormationCatalog.Descriptions.Count == 15, "all 15 formations must be present");
         Assert(FormationCatalog.Describe(" wedge Formation ") == "Skill damage +12%.", "formation lookup must tolerate case and suffix");
         Assert(FormationCatalog.Describe("Testudo").Contains("while shielded"), "conditional buffs must retain their condition");
 
