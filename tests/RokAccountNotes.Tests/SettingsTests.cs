@@ -5,6 +5,7 @@ using Xunit;
 namespace RokAccountNotes.Tests;
 
 /// <summary>The settings job: JsonSettingsService in a temporary ROK_NOTES_CONFIG_DIR.</summary>
+[Collection("Profile")]
 public sealed class SettingsTests : IDisposable
 {
     private readonly TempFolder _folder = new();
