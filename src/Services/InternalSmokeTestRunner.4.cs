@@ -10,7 +10,7 @@ internal static partial class InternalSmokeTestRunner
 {
     private static void TestMarchTroopSelection()
     {
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var pairing = account.Commanders.Openfield[0];
         pairing.PrimaryCommander = "Primary";
         var set = account.Equipment.Sets.Single(set => set.Key == "set1");
@@ -120,7 +120,7 @@ internal static partial class InternalSmokeTestRunner
         Assert(MarchStatsCalculator.GreenBonus(216m, 3m, 100m) == 222m, "flat base defense must be applied before percentages");
         Assert(MarchStatsCalculator.GreenBonus(216m, 0m, 0m) == 0m, "no bonuses must yield zero green bonus");
         Assert(MarchStatsCalculator.GreenBonus(216m, 3m, 0m) == 3m, "flat base bonuses must be included in the green value");
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var pairing = account.Commanders.Openfield[0];
         pairing.PrimaryCommander = "Primary";
         pairing.SecondaryCommander = "Secondary";
@@ -161,9 +161,9 @@ internal static partial class InternalSmokeTestRunner
             "equipment, applicable museums and primary talents must contribute; obsolete imported skills must not");
         Assert(result.Bonuses.Where(b => b.Stat == "Defense" && !b.Percent).Sum(b => b.Value) == 3m,
             "iconic base values must remain separate");
-        // Testudo contributes healing received 0.25 but not its shielded damage reduction, since
+        // Testudo contributes healing received 2.5 but not its shielded damage reduction, since
         // that part is conditional.
-        Assert(result.Bonuses.Any(b => b.Stat == "Healing Received" && b.Value == .25m) &&
+        Assert(result.Bonuses.Any(b => b.Stat == "Healing Received" && b.Value == 2.5m) &&
                result.Bonuses.All(b => b.Stat != "Damage Taken"),
             "Testudo healing must count but shield-only damage reduction must not");
         Assert(!result.Bonuses.Any(b => b.Source.StartsWith("Skill ·")),
@@ -202,7 +202,7 @@ internal static partial class InternalSmokeTestRunner
         const int attack = 220, defense = 216, health = 212, speed = 70;
         // The stat checks run first so that a broken calculator fails before an image is rendered.
         TestMarchStats();
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var pairing = account.Commanders.Openfield[0];
         foreach (var entry in MarchVisibilityService.Entries(account))
         {
@@ -285,7 +285,7 @@ internal static partial class InternalSmokeTestRunner
         RecurringChecklistService.EnsureFarmTasks(farm, state, now.AddHours(50));
         Assert(!chest.IsCompleted && !state.GoldenChestTimerStarted, "legacy completed chest without a deadline must become visible without inventing its collection time");
 
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         var ownerState = account.RecurringChecklist;
         ownerState.GoldenChestTimerStarted = true;
         ownerState.GoldenChestNextDueUtc = now.AddSeconds(1);
@@ -325,7 +325,7 @@ internal static partial class InternalSmokeTestRunner
     private static void TestEquipmentTransfers()
     {
         // Formation lookup trims spaces, ignores case and strips a trailing "Formation".
-        Assert(FormationCatalog.Descriptions.Count == 14, "all 14 formations must be present");
+        Assert(FormationCatalog.Descriptions.Count == 15, "all 15 formations must be present");
         Assert(FormationCatalog.Describe(" wedge Formation ") == "Skill damage +12%.", "formation lookup must tolerate case and suffix");
         Assert(FormationCatalog.Describe("Testudo").Contains("while shielded"), "conditional buffs must retain their condition");
 
@@ -381,7 +381,7 @@ internal static partial class InternalSmokeTestRunner
             HighestTierImages = scan.HighestTierImages
         }))!;
         Assert(roster.HighestTierImages.SequenceEqual(scan.HighestTierImages), "troop portraits must survive saving");
-        var account = AccountSettings.Create(1, RokInstanceType.Normal, instanceColorArgb: "#FFFFFFFF");
+        var account = AccountSettings.Create(1, RokInstanceType.Normal, null, "#FFFFFFFF");
         account.Troops = roster;
         RenderAccountPreview(account, output, 1);
     }
