@@ -42,6 +42,14 @@ public static class TaskImportService
                 .Select(item => CloneAlarm(item.Alarm)).ToList());
     }
 
+    /// <summary>
+    /// The task menu's choices for an account: one "Copy tasks from" per other account, each
+    /// applying a snapshot of that account taken when it is chosen.
+    /// </summary>
+    public static IEnumerable<(string Header, Action Apply)> CopyChoices(AccountSettings target, IEnumerable<AccountSettings> sources) =>
+        sources.Where(source => !ReferenceEquals(source, target))
+            .Select(source => ($"Copy tasks from {source.AccountName}", (Action)(() => Apply(target, Capture(source)))));
+
     public static void Apply(AccountSettings target, TaskTransferSnapshot snapshot)
     {
         var chests = target.RecurringChecklist.DailyChestClaims;

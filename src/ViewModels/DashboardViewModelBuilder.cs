@@ -490,18 +490,18 @@ public static partial class DashboardViewModelBuilder
             var key = $"account:{account.Slot}";
             if (!HasResourceData(account) || account.Troops.TotalUnits <= 0)
                 yield return new DashboardFocusItem(key + ":data", account.AccountName,
-                    "Import resource and troop statistics.", "Needs data", account.HeaderColor, account.Slot, false, 2);
+                    "Import resource and troop statistics.", "Needs data", account.HeaderColor, account.Slot, false, 4);
             else if (IsOlderThan(account.Resources.LastResourceImportUtc, nowUtc, TimeSpan.FromDays(7))
                      || IsOlderThan(account.Troops.LastImportUtc, nowUtc, TimeSpan.FromDays(14)))
                 yield return new DashboardFocusItem(key + ":stale", account.AccountName,
-                    "Refresh the older statistics.", "Improve", account.HeaderColor, account.Slot, false, 2);
+                    "Refresh the older statistics.", "Improve", account.HeaderColor, account.Slot, false, 4);
             if (ActiveEquipment(account) is { } set && set.Entries.Count(HasEquipment) < 8)
                 yield return new DashboardFocusItem(key + ":equipment", account.AccountName,
-                    $"Selected equipment set has {set.Entries.Count(HasEquipment)}/8 slots.", "Improve", account.HeaderColor, account.Slot, false, 1);
+                    $"Selected equipment set has {set.Entries.Count(HasEquipment)}/8 slots.", "Improve", account.HeaderColor, account.Slot, false, 3);
             var open = account.Tasks.Count(task => !task.IsCompleted);
             if (open > 0)
                 yield return new DashboardFocusItem(key + ":tasks", account.AccountName,
-                    $"{open} checklist items are still open.", "Today", account.HeaderColor, account.Slot, false, 3);
+                    $"{open} checklist items are still open.", "Today", account.HeaderColor, account.Slot, false, 5);
         }
         foreach (var farm in farms.Where(farm => farm.Checklist.Any(task => !task.IsCompleted)))
             yield return new DashboardFocusItem($"farm:{farm.RokId.Trim()}:tasks", farm.Name,
@@ -516,7 +516,7 @@ public static partial class DashboardViewModelBuilder
         _ => 0
     };
 
-    private static string AccountIdentity(AccountSettings account)
+    internal static string AccountIdentity(AccountSettings account)
     {
         var id = string.IsNullOrWhiteSpace(account.RokId) ? $"Slot {account.Slot}" : account.RokId;
         return !string.IsNullOrWhiteSpace(account.Kingdom) ? $"Kd {account.Kingdom} · {id}" : id;
@@ -659,32 +659,32 @@ public static partial class DashboardViewModelBuilder
             // filling the list.
             foreach (var task in account.FutureTasks.Where(task => !task.IsCompleted).Take(3))
                 yield return new DashboardAttentionItem(account.AccountName, task.Text,
-                    "Future task", "#FF65B7FF", account.Slot, false, 4);
+                    "Future task", "#FF65B7FF", account.Slot, false, 6);
 
             var openTasks = account.Tasks.Count(task => !task.IsCompleted);
             if (openTasks > 0)
                 yield return new DashboardAttentionItem(account.AccountName,
-                    $"{openTasks} checklist items are still open.", "Checklist", "#FF8CDBA4", account.Slot, false, 3);
+                    $"{openTasks} checklist items are still open.", "Checklist", "#FF8CDBA4", account.Slot, false, 5);
 
             if (!HasResourceData(account))
                 yield return new DashboardAttentionItem(account.AccountName,
-                    "Resource statistics have not been imported.", "Missing data", "#FFFF6B6B", account.Slot, false, 2);
+                    "Resource statistics have not been imported.", "Missing data", "#FFFF6B6B", account.Slot, false, 4);
             else if (IsOlderThan(account.Resources.LastResourceImportUtc, nowUtc, TimeSpan.FromDays(7)))
                 yield return new DashboardAttentionItem(account.AccountName,
-                    "Resource statistics are older than seven days.", "Stale data", "#FFFFA45B", account.Slot, false, 2);
+                    "Resource statistics are older than seven days.", "Stale data", "#FFFFA45B", account.Slot, false, 4);
 
             if (account.Troops.TotalUnits <= 0)
                 yield return new DashboardAttentionItem(account.AccountName,
-                    "Troop statistics have not been imported.", "Missing data", "#FFFF6B6B", account.Slot, false, 2);
+                    "Troop statistics have not been imported.", "Missing data", "#FFFF6B6B", account.Slot, false, 1);
             else if (IsOlderThan(account.Troops.LastImportUtc, nowUtc, TimeSpan.FromDays(14)))
                 yield return new DashboardAttentionItem(account.AccountName,
-                    "Troop statistics are older than fourteen days.", "Stale data", "#FFFFA45B", account.Slot, false, 2);
+                    "Troop statistics are older than fourteen days.", "Stale data", "#FFFFA45B", account.Slot, false, 1);
 
             var set = ActiveEquipment(account);
             if (set != null && set.Entries.Count(HasEquipment) < 8)
                 yield return new DashboardAttentionItem(account.AccountName,
                     $"Selected equipment set has {set.Entries.Count(HasEquipment)}/8 slots.",
-                    "Equipment", "#FFC98BFF", account.Slot, false, 1);
+                    "Equipment", "#FFC98BFF", account.Slot, false, 3);
         }
 
         foreach (var farm in farms)

@@ -127,14 +127,14 @@ private WebsiteFarm? FindFarm(string key){var id=new string(key["farm:".Length..
 private RecurringChecklistState FarmState(string rokId){if(!_dataStore.Configuration.FarmRecurringChecklists.TryGetValue(rokId,out var state))_dataStore.Configuration.FarmRecurringChecklists[rokId]=state=new();return state;}
 private void OpenFocus_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardFocusItem item})_navigate(new(item.Slot,item.OpensFarms,false,item.SectionIndex));}    
 /// <summary>
-/// Farm tasks open without a section. Account tasks open section 3.
+/// Farm tasks open without a section. Account tasks open section 5, the Checklist.
 /// </summary>
-private void OpenTaskProgress_Click(object sender,RoutedEventArgs e){if(sender is not Button{Tag:DashboardTaskProgress task})return;_navigate(new(task.Slot,task.IsFarm,false,task.IsFarm?null:3));}
-private void ProgressTasks_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:4));}
-private void ProgressOpenField_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:1));}
-private void ProgressEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:2,EquipmentSetKey:"set1"));}
-private void ProgressMarchRow_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,false,false,SectionIndex:1));}
-private void ProgressMarchEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,false,false,SectionIndex:2,EquipmentSetKey:$"set{row.Number}"));}
+private void OpenTaskProgress_Click(object sender,RoutedEventArgs e){if(sender is not Button{Tag:DashboardTaskProgress task})return;_navigate(new(task.Slot,task.IsFarm,false,task.IsFarm?null:5));}
+private void ProgressTasks_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:5));}
+private void ProgressOpenField_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:2));}
+private void ProgressEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardAccountProgression row})_navigate(new(row.Slot,false,false,SectionIndex:3,EquipmentSetKey:"set1"));}
+private void ProgressMarchRow_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,false,false,SectionIndex:2));}
+private void ProgressMarchEquipment_Click(object sender,RoutedEventArgs e){if(sender is Button{Tag:DashboardMarchProgression row})_navigate(new(row.Slot,false,false,SectionIndex:3,EquipmentSetKey:$"set{row.Number}"));}
 private void OpenFarms_Click(object sender,RoutedEventArgs e)=>_navigate(new(null,true,false,null));private void Navigate(DashboardAccountRow row)=>_navigate(new(row.Slot,row.IsFarm,false,null));
     /// <summary>
     /// A pending debounced save is cancelled and the placement is written right away, because the

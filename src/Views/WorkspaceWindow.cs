@@ -16,7 +16,6 @@ public sealed class WorkspaceWindow : Window
     private readonly Action _changed;
     private readonly Func<Task> _persist;
     private readonly Func<AccountSettings, RokStatisticsScreenType, Task> _screenshotImported;
-    private readonly Action _openSettings;
     private readonly Action _accountOrderChanged;
     private readonly IWebsiteAuthenticationService _authentication;
     private readonly NotesDataStore _dataStore;
@@ -26,15 +25,20 @@ public sealed class WorkspaceWindow : Window
     private readonly TabItem _alarmsTab, _notificationsTab;
     private readonly TextBlock _rewardStatus = new() { Foreground = Brushes.Silver, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
     private readonly List<AccountNotesControl> _accounts = [];
+    private readonly Dictionary<int, int> _sections = [];
     private DashboardWindow? _dashboard;
+    private SimulatorWindow? _simulator;
+    private CompactTasksWindow? _compactTasks;
     private Action<DashboardWindow>? _rewardSnapshot;
+    private Action<AccountNotesControl>? _rewardBalances;
+    private int _notificationCount;
     private bool _exiting;
 
     public WorkspaceWindow(Action changed, Func<Task> persist, Func<AccountSettings, RokStatisticsScreenType, Task> screenshotImported,
         Action openSettings, Func<WebsiteNotification, Task<NotificationDeleteResult>> deleteNotification, Action accountOrderChanged,
         IWebsiteAuthenticationService authentication, NotesDataStore dataStore)
     {
-        _changed = changed; _persist = persist; _screenshotImported = screenshotImported; _openSettings = openSettings;
+        _changed = changed; _persist = persist; _screenshotImported = screenshotImported;
         _accountOrderChanged = accountOrderChanged; _authentication = authentication; _dataStore = dataStore;
         Title = "ROK Notes";
         MinWidth = 720; MinHeight = 420;
@@ -44,12 +48,13 @@ public sealed class WorkspaceWindow : Window
         Width = placement.Width; Height = placement.Height;
         WorkspacePlacementService.Apply(this, placement);
         _alarms = new AlarmCenterControl(changed);
+        _alarms.ActiveCountsChanged += ShowAlarmCounts;
         _notifications.DeleteRequested += deleteNotification;
         _alarmsTab = new TabItem { Header = "Alarms", Content = _alarms };
         _notificationsTab = new TabItem { Header = "Notifications", Content = _notifications };
 
         var bar = new DockPanel { Margin = new Thickness(8, 6, 8, 6) };
-        foreach (var (text, click) in new (string, Action)[] { ("Dashboard", OpenDashboard), ("Settings", openSettings) })
+        foreach (var (text, click) in new (string, Action)[] { ("Dashboard", OpenDashboard), ("Simulator", OpenSimulator), ("Settings", openSettings) })
         {
             var button = new Button { Content = text, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 6, 0) };
             button.Click += (_, _) => click();
@@ -103,6 +108,21 @@ public sealed class WorkspaceWindow : Window
                 (target, request) => { TaskCreation.AddFuture(configuration, target, request); RefreshRecurringChecklists(); _changed(); },
                 _authentication, configuration);
             control.ApplySettings(configuration.General);
+            _rewardBalances?.Invoke(control);
+            if (_sections.TryGetValue(account.Slot, out var last)) control.SelectSection(last);
+            control.SectionChanged += section => _sections[account.Slot] = section;
+            control.CompactTasksRequested += () => OpenCompactTasks(account.Slot);
+            control.SetTaskImportMenuFactory(() =>
+            {
+                var copy = new ContextMenu();
+                foreach (var (header, apply) in TaskImportService.CopyChoices(account, _accounts.Select(item => item.ViewModel.Account)))
+                {
+                    var item = new MenuItem { Header = header };
+                    item.Click += (_, _) => { apply(); RefreshRecurringChecklists(); _alarms.Refresh(); _changed(); };
+                    copy.Items.Add(item);
+                }
+                return copy;
+            });
             _accounts.Add(control);
             var menu = new ContextMenu();
             foreach (var (text, step) in new[] { ("Move left", -1), ("Move right", 1) })
@@ -131,8 +151,12 @@ public sealed class WorkspaceWindow : Window
         _tabs.SelectedItem = _notificationsTab;
     }
 
-    public void SetNotifications(IEnumerable<WebsiteNotification> notifications, bool hasLoaded) =>
+    public void SetNotifications(IEnumerable<WebsiteNotification> notifications, bool hasLoaded)
+    {
         _notifications.SetNotifications(notifications, hasLoaded);
+        _notificationCount = notifications.Count();
+        ShowAlarmCounts();
+    }
 
     public void RefreshAlarms() => _alarms.Refresh();
 
@@ -146,8 +170,8 @@ public sealed class WorkspaceWindow : Window
         IReadOnlyList<BarbarianEntry> battles, IReadOnlyList<OtherRewardReport> other, IReadOnlyList<FortReport> forts,
         IReadOnlyList<TradeReport> trades, string status, IReadOnlyList<FortReport>? campBattles = null)
     {
-        foreach (var control in _accounts)
-            control.ViewModel.UpdateRewardBalances(_dataStore.Configuration, gathering, battles, other, bonuses, forts, trades);
+        _rewardBalances = control => control.ViewModel.UpdateRewardBalances(_dataStore.Configuration, gathering, battles, other, bonuses, forts, trades);
+        foreach (var control in _accounts) _rewardBalances(control);
         _rewardSnapshot = dashboard => dashboard.UpdateRewardSnapshot(gathering, bonuses, battles, other, forts, trades, status, campBattles);
         if (_dashboard is not null) _rewardSnapshot(_dashboard);
         UpdateRewardStatus(status);
@@ -192,12 +216,45 @@ public sealed class WorkspaceWindow : Window
         SelectAccount(slot);
         var control = _accounts.FirstOrDefault(item => item.ViewModel.Account.Slot == slot);
         if (control is null) return;
-        // The dashboard numbers its sections 1 (marches), 2 (statistics, or a march's equipment set
-        // when a set key comes with it), 3 (checklist) and 4 (to-dos); the control counts Buffs,
-        // Troops, Commanders, Equipment, Resources, Checklist and To-dos from 0.
-        if (target.SectionIndex is { } section)
-            control.SelectSection(section switch { 1 => 2, 2 => target.EquipmentSetKey is null ? 4 : 3, 3 => 5, 4 => 6, _ => section });
+        if (target.SectionIndex is { } section) control.SelectSection(section);
         if (target.EquipmentSetKey is { } key) control.SelectEquipmentSet(key);
+    }
+
+    private void OpenSimulator()
+    {
+        if (_simulator is null)
+        {
+            _simulator = new SimulatorWindow(_dataStore.Configuration, _changed) { Owner = this };
+            _simulator.Closed += (_, _) => _simulator = null;
+            _simulator.Show();
+        }
+        _simulator.Activate();
+    }
+
+    /// <summary>The quick checklist of the visible accounts, opened at the account whose button was clicked.</summary>
+    private void OpenCompactTasks(int slot)
+    {
+        if (_compactTasks is null)
+        {
+            _compactTasks = new CompactTasksWindow(
+                () => CompactTaskAccount.Read(_accounts.Select(control => (control.ViewModel.Account, (Action<string, bool>)control.CompleteCompactTask))),
+                id => SelectAccount(int.Parse(id)));
+            _compactTasks.Closed += (_, _) => _compactTasks = null;
+            _compactTasks.Show();
+        }
+        _compactTasks.SelectAccount(slot.ToString(), false);
+        _compactTasks.Activate();
+    }
+
+    /// <summary>Shows the future alarms on each account tab and, with the notifications, on the Alarms tab; zero shows no number.</summary>
+    private void ShowAlarmCounts()
+    {
+        var (configuration, now) = (_dataStore.Configuration, DateTimeOffset.UtcNow);
+        static string Counted(string text, int count) => count == 0 ? text : $"{text} ({count})";
+        foreach (var tab in _tabs.Items.OfType<TabItem>())
+            if (tab.Content is AccountNotesControl { ViewModel.Account: var account })
+                tab.Header = Counted(account.AccountName, AlarmBadgeCounter.ForAccount(configuration, account.Slot, now));
+        _alarmsTab.Header = Counted("Alarms", AlarmBadgeCounter.Total(configuration, _notificationCount, now));
     }
 
     private async Task CreateDailyTasksAsync(AppConfiguration configuration, AccountSettings account, Views.DailyTaskCreationRequest request)
