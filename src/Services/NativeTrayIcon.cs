@@ -34,6 +34,8 @@ internal sealed class NativeTrayIcon : NativeWindow, IDisposable
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern bool Shell_NotifyIcon(uint message, ref NotifyIconData data);
 
+    [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr window);
+
     public NativeTrayIcon(Icon icon, ContextMenuStrip menu, Action open)
     {
         _icon = icon; _menu = menu; _open = open;
@@ -75,7 +77,7 @@ internal sealed class NativeTrayIcon : NativeWindow, IDisposable
             switch ((int)m.LParam & 0xFFFF)
             {
                 case 0x0202: case 0x0203: _open(); return;
-                case 0x0205: case 0x007B: _menu.Show(Cursor.Position); return;
+                case 0x007B: SetForegroundWindow(Handle); _menu.Show(Cursor.Position); return;
             }
         }
         base.WndProc(ref m);

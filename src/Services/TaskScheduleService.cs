@@ -35,7 +35,7 @@ public static class TaskScheduleService
         // Clamping first keeps the minute and weekday arithmetic in NextDaily and NextWeekly in
         // range.
         Normalize(schedule);
-        if (schedule.Kind == TaskScheduleKind.None) { schedule.NextDueUtc = null; return; }
+        if (schedule.Kind is TaskScheduleKind.None or TaskScheduleKind.Indefinite) { schedule.NextDueUtc = null; return; }
         var next = schedule.NextDueUtc ?? nowUtc;
         // Steps past every missed occurrence so the result is always after nowUtc; e.g. daily
         // 09:00 last due three days ago jumps to the next 09:00 after now.

@@ -166,10 +166,6 @@ public static class TroopScreenshotScanner
         return Convert.ToBase64String(stream.ToArray());
     }
 
-    /// <summary>
-    /// Looks for the largest connected area of saturated blue, sampled on a 4-pixel grid, and
-    /// treats it as the dialog body. Returns Rectangle.Empty when no area is large enough.
-    /// </summary>
     /// <summary>True when the screenshot is large enough and holds a window of the size that Scan accepts.</summary>
     internal static bool HasDialog(string path)
     {
@@ -179,6 +175,10 @@ public static class TroopScreenshotScanner
         return dialog.Width >= source.Width * 0.35 && dialog.Height >= source.Height * 0.35;
     }
 
+    /// <summary>
+    /// Looks for the largest connected area of saturated blue, sampled on a 4-pixel grid, and
+    /// treats it as the dialog body. Returns Rectangle.Empty when no area is large enough.
+    /// </summary>
     private static Rectangle FindDialog(Bitmap source)
     {
         const int step = 4;

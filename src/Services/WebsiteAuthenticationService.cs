@@ -89,24 +89,38 @@ public sealed class WebsiteAuthenticationService : IWebsiteAuthenticationService
         return results;
     }
 
+    /// <summary>
+    /// Reads the notifications of every login. A login that fails is skipped; the read throws only
+    /// when every login fails.
+    /// </summary>
     public async Task<IReadOnlyList<WebsiteNotification>> GetNotificationsAsync(CancellationToken cancellationToken = default)
     {
         var notifications = new List<WebsiteNotification>();
-        foreach (var session in Sessions())
+        var sessions = Sessions();
+        var failures = new List<Exception>();
+        foreach (var session in sessions)
         {
-            var root = await session.SendAsync(HttpMethod.Get, "api/notes_notifications.php", null, cancellationToken);
-            foreach (var item in root.GetProperty("notifications").EnumerateArray())
+            try
             {
-                var notification = item.Deserialize<WebsiteNotification>(Json)!;
-                // The kingdom is the local one of the account the notification is about, so its
-                // sound override applies.
-                notifications.Add(notification with
+                var root = await session.SendAsync(HttpMethod.Get, "api/notes_notifications.php", null, cancellationToken);
+                foreach (var item in root.GetProperty("notifications").EnumerateArray())
                 {
-                    WebsiteConnectionId = session.ConnectionId,
-                    KingdomId = KingdomOf(notification.AccountRokId) ?? notification.KingdomId
-                });
+                    var notification = item.Deserialize<WebsiteNotification>(Json)!;
+                    // The kingdom is the local one of the account the notification is about, so its
+                    // sound override applies.
+                    notifications.Add(notification with
+                    {
+                        WebsiteConnectionId = session.ConnectionId,
+                        KingdomId = KingdomOf(notification.AccountRokId) ?? notification.KingdomId
+                    });
+                }
+            }
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                failures.Add(exception);
             }
         }
+        if (failures.Count > 0 && failures.Count == sessions.Length) throw failures[0];
         return notifications.DistinctBy(notification => notification.UniqueKey).ToList();
     }
 
@@ -232,20 +246,34 @@ public sealed class WebsiteAuthenticationService : IWebsiteAuthenticationService
     }
 
     /// <summary>
-    /// Reads the player accounts, fillers and farms linked to every login.
+    /// Reads the player accounts, fillers and farms linked to every login. A login that fails is
+    /// skipped, so its links are kept; the read throws only when every login fails.
     /// </summary>
     public async Task<IReadOnlyList<LinkedWebsiteAccount>> GetLinkedAccountsAsync(CancellationToken token = default)
     {
         var accounts = new List<LinkedWebsiteAccount>();
-        foreach (var session in Sessions())
+        var sessions = Sessions();
+        var failures = new List<Exception>();
+        foreach (var session in sessions)
         {
-            var root = await session.SendAsync(HttpMethod.Get, "api/notes_linked_accounts.php", null, token);
-            foreach (var item in root.GetProperty("accounts").EnumerateArray())
+            try
             {
-                var account = item.Deserialize<LinkedWebsiteAccount>(Json)!;
-                accounts.Add(account with { WebsiteConnectionId = session.ConnectionId, OwnerRokId = ResolveFarmOwner(account.OwnerRokId, session.Member.RokId) });
+                var root = await session.SendAsync(HttpMethod.Get, "api/notes_linked_accounts.php", null, token);
+                // Added whole, as a login's partial list would drop the rest of its links.
+                var read = new List<LinkedWebsiteAccount>();
+                foreach (var item in root.GetProperty("accounts").EnumerateArray())
+                {
+                    var account = item.Deserialize<LinkedWebsiteAccount>(Json)!;
+                    read.Add(account with { WebsiteConnectionId = session.ConnectionId, OwnerRokId = ResolveFarmOwner(account.OwnerRokId, session.Member.RokId) });
+                }
+                accounts.AddRange(read);
+            }
+            catch (Exception exception) when (!token.IsCancellationRequested)
+            {
+                failures.Add(exception);
             }
         }
+        if (failures.Count > 0 && failures.Count == sessions.Length) throw failures[0];
         return accounts;
     }
 

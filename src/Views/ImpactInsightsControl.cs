@@ -93,12 +93,12 @@ public sealed class ImpactInsightsControl : UserControl
             header.Children.Add(retry);
         }
         // The header, including the error text and the Retry button, appears only in the All and
-        // Battles sections.
+        // Overview sections.
         if (_section is BattleInsightsSection.All or BattleInsightsSection.Overview)
             _body.Children.Add(header);
         var data = cache.Data;
         // Without data, the Armaments and Equipment sections still render their views with null
-        // data. The Battles section shows only the header.
+        // data. The Overview section shows only the header.
         if (data is null)
         {
             if (_section == BattleInsightsSection.Equipment)

@@ -36,4 +36,13 @@ public sealed class ScheduleTests
         TaskScheduleService.Advance(schedule, Friday);
         Assert.Null(schedule.NextDueUtc);
     }
+
+    [Fact]
+    public void IndefiniteDoesNotRepeat()
+    {
+        var schedule = new TaskSchedule { Kind = TaskScheduleKind.Indefinite, NextDueUtc = Friday };
+        TaskScheduleService.Advance(schedule, Friday);
+        Assert.Null(schedule.NextDueUtc);
+        Assert.Equal("Once", TaskScheduleService.Describe(schedule));
+    }
 }
