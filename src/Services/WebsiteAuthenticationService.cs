@@ -274,6 +274,21 @@ public sealed class WebsiteAuthenticationService : IWebsiteAuthenticationService
         return events.DistinctBy(item => item.Key).ToList();
     }
 
+    /// <summary>
+    /// A scanner client on the session of the alliance website's login whose member may use the
+    /// alliance features, or null without one. It signs that login in again as a 401 does, and
+    /// fails once the session has ended.
+    /// </summary>
+    public AllianceScannerClient? CreateAllianceScannerClient()
+    {
+        var connectionId = BuiltInWebsiteConnections.EnsureAllianceWebsite(_settings.Current).Id;
+        if (Sessions().FirstOrDefault(item => item.ConnectionId == connectionId && item.Member.CanUseAlliance) is not { } session)
+            return null;
+        return new AllianceScannerClient(session.Http.BaseAddress!.AbsoluteUri, session.Http,
+            () => { if (!Sessions().Contains(session)) throw new WebsiteAccessDeniedException(session.Member.DisplayLabel + " is no longer signed in."); },
+            session.SignInAsync);
+    }
+
     public void RemoveLogin(string rokId) => RemoveLogin(DefaultConnectionId, rokId);
 
     /// <summary>
@@ -433,6 +448,7 @@ public sealed class WebsiteAuthenticationService : IWebsiteAuthenticationService
         public string ConnectionId { get; }
         public string WebsiteName { get; }
         public WebsiteMember Member { get; private set; } = null!;
+        public HttpClient Http => _http;
 
         public async Task SignInAsync(CancellationToken token)
         {

@@ -26,7 +26,10 @@ public sealed class WorkspaceWindow : Window
     private readonly TabItem _alarmsTab, _notificationsTab;
     private readonly TextBlock _rewardStatus = new() { Foreground = Brushes.Silver, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
     private readonly List<AccountNotesControl> _accounts = [];
+    private readonly Button _allianceButton = new() { Content = "Alliance", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 6, 0), Visibility = Visibility.Collapsed };
+    private readonly ILogService _log = new LogService();
     private DashboardWindow? _dashboard;
+    private AllianceWindow? _alliance;
     private Action<DashboardWindow>? _rewardSnapshot;
     private bool _exiting;
 
@@ -56,6 +59,9 @@ public sealed class WorkspaceWindow : Window
             DockPanel.SetDock(button, Dock.Left);
             bar.Children.Add(button);
         }
+        _allianceButton.Click += (_, _) => OpenAlliance();
+        DockPanel.SetDock(_allianceButton, Dock.Left);
+        bar.Children.Add(_allianceButton);
         bar.Children.Add(_rewardStatus);
         var root = new DockPanel();
         DockPanel.SetDock(bar, Dock.Top);
@@ -90,6 +96,7 @@ public sealed class WorkspaceWindow : Window
     /// <summary>Builds a tab for each visible account, in display order, then the alarm and notification tabs.</summary>
     public void Rebuild(AppConfiguration configuration)
     {
+        UpdateAllianceSession();
         var selected = (_tabs.SelectedItem as TabItem)?.Tag;
         _tabs.Items.Clear();
         _accounts.Clear();
@@ -221,11 +228,54 @@ public sealed class WorkspaceWindow : Window
         _accountOrderChanged();
     }
 
+    private void OpenAlliance()
+    {
+        if (_alliance is null)
+        {
+            if (_authentication.CreateAllianceScannerClient() is not { } client) return;
+            _alliance = new AllianceWindow(client) { Owner = this };
+            _alliance.Closed += (_, _) => _alliance = null;
+            _alliance.ScanSaved += (_, _) => _ = RefreshSundayScanStatusAsync();
+            _alliance.SetScanWarning(SundayScanReminderMessage);
+            _alliance.Show();
+            _ = CheckAllianceAccessAsync(client);
+        }
+        _alliance.Activate();
+    }
+
+    /// <summary>Rebuild follows each sign-in and sign-out, so the alliance button and window follow the login.</summary>
+    private void UpdateAllianceSession()
+    {
+        var client = _authentication.CreateAllianceScannerClient();
+        _allianceButton.Visibility = client is null ? Visibility.Collapsed : Visibility.Visible;
+        if (client is not null && _alliance is not null) _alliance.UpdateSession(client);
+        else client?.Dispose();
+    }
+
+    private async Task CheckAllianceAccessAsync(AllianceScannerClient client)
+    {
+        try
+        {
+            await client.CheckAccessAsync();
+            _alliance?.SetConnectionStatus("", false);
+        }
+        catch (Exception exception) { _alliance?.SetConnectionStatus(exception.Message, IsAccessRefused(exception)); }
+    }
+
+    private static bool IsAccessRefused(Exception exception) => exception is WebsiteAccessDeniedException
+        or ScannerRequestException { StatusCode: System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden };
+
     private async Task RefreshSundayScanStatusAsync()
     {
         using var client = _authentication.CreateAllianceScannerClient();
         if (client is null) return;
         try { SundayScanReminderMessage = SundayScanStatus.Parse(await client.GetWeeklyScanStatusAsync()).Message(DateTimeOffset.UtcNow); }
-        catch (Exception) { SundayScanReminderMessage = ""; }
+        catch (Exception exception)
+        {
+            SundayScanReminderMessage = "";
+            _log.Error("The weekly scan status could not be read.", exception);
+            if (IsAccessRefused(exception)) _alliance?.SetConnectionStatus(exception.Message, true);
+        }
+        _alliance?.SetScanWarning(SundayScanReminderMessage);
     }
 }
