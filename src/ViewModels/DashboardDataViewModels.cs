@@ -41,7 +41,7 @@ public sealed record DashboardAccountRow(
 /// <summary>
 /// Item flagged for attention. Slot picks the account; OpensFarms, SectionIndex and OpensAlarms
 /// choose the target view. SectionIndex and OpensAlarms default to null and false, so callers that
-/// omit them get neither. AlarmCountdown marks an alarm whose due time is shown as a countdown.
+/// omit them get neither. AlarmCountdown marks an alarm whose due time (DueAtUtc) is shown as a countdown.
 /// </summary>
 public sealed record DashboardAttentionItem(
     string Title,
@@ -52,4 +52,5 @@ public sealed record DashboardAttentionItem(
     bool OpensFarms,
     int? SectionIndex = null,
     bool OpensAlarms = false,
-    bool AlarmCountdown = false);
+    bool AlarmCountdown = false,
+    DateTimeOffset? DueAtUtc = null);

@@ -642,11 +642,11 @@ public static partial class DashboardViewModelBuilder
         var upcomingAlarms = snapshot.VisibleAccounts.SelectMany(account => account.Alarms.Where(alarm => alarm.DueAtUtc > nowUtc)
                 .Select(alarm => (DueAt: alarm.DueAtUtc, Item: new DashboardAttentionItem("Alarm · " + account.AccountName,
                     alarm.Reason, alarm.DueAtUtc.ToUniversalTime().ToString("dd.MM. HH:mm"), "#FFFFB84D", account.Slot,
-                    false, AlarmCountdown: true))))
+                    false, AlarmCountdown: true, DueAtUtc: alarm.DueAtUtc))))
             .Concat(snapshot.Configuration.FarmAlarms.Where(item => item.Alarm.DueAtUtc > nowUtc)
                 .Select(item => (DueAt: item.Alarm.DueAtUtc, Item: new DashboardAttentionItem("Alarm · " + item.FarmName,
                     item.Alarm.Reason, item.Alarm.DueAtUtc.ToUniversalTime().ToString("dd.MM. HH:mm"), "#FFFFB84D", null,
-                    false, AlarmCountdown: true))))
+                    false, AlarmCountdown: true, DueAtUtc: item.Alarm.DueAtUtc))))
             .OrderBy(item => item.DueAt);
         // Alarms are emitted first, sorted by due time, so the later Take(40) keeps them ahead of
         // task and data hints.
