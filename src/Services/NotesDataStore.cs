@@ -167,6 +167,16 @@ public sealed class NotesDataStore
         return true;
     }
 
+    /// <summary>The farm page's remove: a website farm on its website, a local farm here, then saved.</summary>
+    public async Task<FarmSyncResult> RemoveFarmAsync(WebsiteFarm farm, CancellationToken cancellationToken = default)
+    {
+        if (farm.Origin != FarmOrigin.Local)
+            return await _authentication.RemoveFarmAsync(farm.WebsiteConnectionId, farm.MainRokId, farm.RokId, farm.IsLinked, cancellationToken);
+        RemoveLocalFarm(farm.RokId);
+        await _settings.SaveAsync(cancellationToken);
+        return new FarmSyncResult(true, _farms, null);
+    }
+
     public void ReplaceNotifications(System.Collections.Generic.IEnumerable<WebsiteNotification> notifications)
     {
         _notifications = notifications.ToList().AsReadOnly();

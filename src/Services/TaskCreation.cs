@@ -9,19 +9,24 @@ public static class TaskCreation
     /// <summary>
     /// Adds the task to this account, to the main and linked accounts (every account that is not a
     /// farm or filler) and to the farm accounts (farm and filler accounts and every known farm).
+    /// From a farm's page (thisFarm given, no account) it also goes to this farm and to the farms
+    /// in this farm's kingdom.
     /// Single tasks are plain checklist items; the other kinds become a custom recurring
     /// definition. With AddAlarm and a due time, each target also gets an alarm, linked to the
     /// definition so that a repeating alarm moves its schedule. Returns the farms that changed.
     /// </summary>
     public static IReadOnlyList<WebsiteFarm> AddDaily(AppConfiguration configuration, IEnumerable<WebsiteFarm> farms,
-        AccountSettings account, DailyTaskCreationRequest request, DateTimeOffset nowUtc)
+        AccountSettings? account, DailyTaskCreationRequest request, DateTimeOffset nowUtc, WebsiteFarm? thisFarm = null)
     {
         var accounts = configuration.Accounts.Where(candidate =>
             (request.ThisAccount && candidate == account)
             || (request.MainAndLinkedAccounts && candidate.Mode is AccountMode.Normal or AccountMode.Alt)
             || (request.FarmAccounts && candidate.Mode is AccountMode.Farm or AccountMode.Filler)).ToList();
-        if (request.ThisAccount && !accounts.Contains(account)) accounts.Add(account);
-        var changedFarms = request.FarmAccounts ? farms.ToList() : [];
+        if (request.ThisAccount && account is not null && !accounts.Contains(account)) accounts.Add(account);
+        var changedFarms = farms.Where(candidate => request.FarmAccounts
+            || (request.ThisFarm && candidate.RokId == thisFarm?.RokId)
+            || (request.FarmsInKingdom && thisFarm is not null
+                && KingdomFilterService.Normalize(candidate.Kingdom) == KingdomFilterService.Normalize(thisFarm.Kingdom))).ToList();
         var single = request.Kind == DailyTaskKind.Single;
         foreach (var target in accounts)
         {

@@ -24,6 +24,8 @@ public sealed class WorkspaceWindow : Window
     private readonly AlarmCenterControl _alarms;
     private readonly NotificationCenterControl _notifications = new();
     private readonly TabItem _alarmsTab, _notificationsTab;
+    private readonly FarmSyncControl _farmPage;
+    private readonly TabItem _farmsTab;
     private readonly TextBlock _rewardStatus = new() { Foreground = Brushes.Silver, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
     private readonly List<AccountNotesControl> _accounts = [];
     private DashboardWindow? _dashboard;
@@ -47,6 +49,9 @@ public sealed class WorkspaceWindow : Window
         _notifications.DeleteRequested += deleteNotification;
         _alarmsTab = new TabItem { Header = "Alarms", Content = _alarms };
         _notificationsTab = new TabItem { Header = "Notifications", Content = _notifications };
+        _farmPage = new FarmSyncControl(dataStore, _alarms.AddFarm,
+            (farm, request) => CreateDailyTasksAsync(dataStore.Configuration, null, request, farm));
+        _farmsTab = new TabItem { Header = "Farms", Content = _farmPage };
 
         var bar = new DockPanel { Margin = new Thickness(8, 6, 8, 6) };
         foreach (var (text, click) in new (string, Action)[] { ("Dashboard", OpenDashboard), ("Settings", openSettings) })
@@ -113,6 +118,8 @@ public sealed class WorkspaceWindow : Window
             }
             _tabs.Items.Add(new TabItem { Header = account.AccountName, Tag = account.Slot, Content = control, ContextMenu = menu });
         }
+        if (_dataStore.Farms.Count > 0) _tabs.Items.Add(_farmsTab);
+        _farmPage.Refresh();
         _tabs.Items.Add(_alarmsTab);
         _tabs.Items.Add(_notificationsTab);
         _alarms.SetConfiguration(configuration);
@@ -139,6 +146,7 @@ public sealed class WorkspaceWindow : Window
     public void RefreshRecurringChecklists()
     {
         foreach (var control in _accounts) control.ViewModel.Refresh();
+        _farmPage.Refresh();
     }
 
     /// <summary>Hands the reports to every account's balances and to the dashboard, now and when it opens.</summary>
@@ -188,6 +196,12 @@ public sealed class WorkspaceWindow : Window
     {
         ShowWorkspace();
         if (target.OpensAlarms) { _tabs.SelectedItem = _alarmsTab; return; }
+        if (target.OpensFarms)
+        {
+            _tabs.SelectedItem = _farmsTab;
+            if (target.FarmRokId is { } rokId) _farmPage.SelectFarm(rokId);
+            return;
+        }
         if (target.Slot is not { } slot) return;
         SelectAccount(slot);
         var control = _accounts.FirstOrDefault(item => item.ViewModel.Account.Slot == slot);
@@ -200,9 +214,10 @@ public sealed class WorkspaceWindow : Window
         if (target.EquipmentSetKey is { } key) control.SelectEquipmentSet(key);
     }
 
-    private async Task CreateDailyTasksAsync(AppConfiguration configuration, AccountSettings account, Views.DailyTaskCreationRequest request)
+    private async Task CreateDailyTasksAsync(AppConfiguration configuration, AccountSettings? account, Views.DailyTaskCreationRequest request,
+        WebsiteFarm? thisFarm = null)
     {
-        var farms = TaskCreation.AddDaily(configuration, _dataStore.Farms, account, request, DateTimeOffset.UtcNow);
+        var farms = TaskCreation.AddDaily(configuration, _dataStore.Farms, account, request, DateTimeOffset.UtcNow, thisFarm);
         RefreshRecurringChecklists();
         _alarms.Refresh();
         await _persist();
