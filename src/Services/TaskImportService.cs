@@ -43,12 +43,14 @@ public static class TaskImportService
     }
 
     /// <summary>
-    /// The task menu's choices for an account: one "Copy tasks from" per other account, each
-    /// applying a snapshot of that account taken when it is chosen.
+    /// The task menu's choices for an account: one "Copy tasks from" per other account and per farm,
+    /// each applying a snapshot of that source taken when it is chosen.
     /// </summary>
-    public static IEnumerable<(string Header, Action Apply)> CopyChoices(AccountSettings target, IEnumerable<AccountSettings> sources) =>
+    public static IEnumerable<(string Header, Action Apply)> CopyChoices(AccountSettings target, IEnumerable<AccountSettings> sources,
+        IEnumerable<WebsiteFarm> farms, AppConfiguration configuration) =>
         sources.Where(source => !ReferenceEquals(source, target))
-            .Select(source => ($"Copy tasks from {source.AccountName}", (Action)(() => Apply(target, Capture(source)))));
+            .Select(source => ($"Copy tasks from {source.AccountName}", (Action)(() => Apply(target, Capture(source)))))
+            .Concat(farms.Select(farm => ($"Copy tasks from {farm.DisplayLabel}", (Action)(() => Apply(target, Capture(farm, configuration))))));
 
     public static void Apply(AccountSettings target, TaskTransferSnapshot snapshot)
     {

@@ -104,10 +104,17 @@ public partial class FarmSyncControl : UserControl
         Refresh();
     }
 
-    private async void FarmTask_Click(object sender, RoutedEventArgs e)
+    private void FarmTask_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is not CheckBox { DataContext: WebsiteFarmChecklistItem row, IsChecked: bool done } || SelectedFarm() is not { } farm) return;
-        try { await SetTaskCompletionAsync(_dataStore, farm, row.Id, done); }
+        if (sender is CheckBox { DataContext: WebsiteFarmChecklistItem row, IsChecked: bool done } && SelectedFarm() is { } farm)
+            CompleteTask(farm.RokId, row.Id, done);
+    }
+
+    /// <summary>The farm checklist's tick, also used by the quick checklist: on the store's current farm of that RokId.</summary>
+    public async void CompleteTask(string rokId, string taskId, bool done)
+    {
+        if (_dataStore.Farms.FirstOrDefault(farm => farm.RokId == rokId) is not { } farm) return;
+        try { await SetTaskCompletionAsync(_dataStore, farm, taskId, done); }
         catch (Exception error) when (error is InvalidOperationException or OverflowException)
         {
             ToolDialog.Show(Window.GetWindow(this), error.Message, "Claim Daily VIP", MessageBoxButton.OK, MessageBoxImage.Information, null);

@@ -127,7 +127,7 @@ public sealed class WorkspaceWindow : Window
             control.SetTaskImportMenuFactory(() =>
             {
                 var copy = new ContextMenu();
-                foreach (var (header, apply) in TaskImportService.CopyChoices(account, _accounts.Select(item => item.ViewModel.Account)))
+                foreach (var (header, apply) in TaskImportService.CopyChoices(account, _accounts.Select(item => item.ViewModel.Account), _dataStore.Farms, configuration))
                 {
                     var item = new MenuItem { Header = header };
                     item.Click += (_, _) => { apply(); RefreshRecurringChecklists(); _alarms.Refresh(); _changed(); };
@@ -252,14 +252,19 @@ public sealed class WorkspaceWindow : Window
         _simulator.Activate();
     }
 
-    /// <summary>The quick checklist of the visible accounts, opened at the account whose button was clicked.</summary>
+    /// <summary>The quick checklist of the visible accounts and the farms, opened at the account whose button was clicked.</summary>
     private void OpenCompactTasks(int slot)
     {
         if (_compactTasks is null)
         {
             _compactTasks = new CompactTasksWindow(
-                () => CompactTaskAccount.Read(_accounts.Select(control => (control.ViewModel.Account, (Action<string, bool>)control.CompleteCompactTask))),
-                id => SelectAccount(int.Parse(id)));
+                () => CompactTaskAccount.Read(_accounts.Select(control => (control.ViewModel.Account, (Action<string, bool>)control.CompleteCompactTask)),
+                    _dataStore.Farms, (farm, id, completed) => _farmPage.CompleteTask(farm.RokId, id, completed)),
+                id =>
+                {
+                    if (id.StartsWith("farm:", StringComparison.Ordinal)) Navigate(new DashboardNavigationTarget(null, true, false, null, FarmRokId: id["farm:".Length..]));
+                    else SelectAccount(int.Parse(id));
+                });
             _compactTasks.Closed += (_, _) => _compactTasks = null;
             _compactTasks.Show();
         }

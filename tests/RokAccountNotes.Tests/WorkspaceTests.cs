@@ -27,13 +27,17 @@ public sealed class WorkspaceTests
         var alt = Account(2, "Alt");
         var completed = new List<(string Account, string Task, bool Completed)>();
 
-        var accounts = CompactTaskAccount.Read([(main, (task, done) => completed.Add(("Main", task, done))), (alt, (task, done) => completed.Add(("Alt", task, done)))]);
+        var farm = new WebsiteFarm { RokId = "99", Name = "Farm", Checklist = [new WebsiteFarmChecklistItem { Id = "f1", Text = "Heal" }] };
 
-        Assert.Equal([("1", "Main"), ("2", "Alt")], accounts.Select(account => (account.Id, account.Name)));
+        var accounts = CompactTaskAccount.Read([(main, (task, done) => completed.Add(("Main", task, done))), (alt, (task, done) => completed.Add(("Alt", task, done)))],
+            [farm], (owner, task, done) => completed.Add((owner.Name, task, done)));
+
+        Assert.Equal([("1", "Main"), ("2", "Alt"), ("farm:99", "Farm")], accounts.Select(account => (account.Id, account.Name)));
         Assert.Equal([("Gather", false), ("Shop", true)], accounts[0].Tasks.Select(task => (task.Text, task.Completed)));
         Assert.Empty(accounts[1].Tasks);
         accounts[0].Tasks[0].Complete(true);
-        Assert.Equal(("Main", gather.Id.ToString(), true), Assert.Single(completed));
+        accounts[2].Tasks[0].Complete(true);
+        Assert.Equal([("Main", gather.Id.ToString(), true), ("Farm", "f1", true)], completed);
     }
 
     [Fact]
@@ -43,8 +47,8 @@ public sealed class WorkspaceTests
         var target = Account(2, "Alt", new NoteTask { Text = "Old" });
         var other = Account(3, "Farm");
 
-        var choices = TaskImportService.CopyChoices(target, [source, target, other]).ToList();
-        Assert.Equal(["Copy tasks from Main", "Copy tasks from Farm"], choices.Select(choice => choice.Header));
+        var choices = TaskImportService.CopyChoices(target, [source, target, other], [new WebsiteFarm { RokId = "99", Name = "Farm 99" }], new AppConfiguration()).ToList();
+        Assert.Equal(["Copy tasks from Main", "Copy tasks from Farm", "Copy tasks from Farm 99"], choices.Select(choice => choice.Header));
         choices[0].Apply();
 
         var copied = Assert.Single(target.Tasks, task => task.Text == "Gather");
