@@ -13,16 +13,25 @@ public static class EquipmentInventoryManager
     /// Counts each catalog armament name across the screenshots. A name found replaces the stored
     /// quantity of that armament; names not found keep theirs.
     /// </summary>
-    public static void ImportArmaments(EquipmentSetup equipment, IReadOnlyList<string> paths)
+    public static void ImportArmaments(EquipmentSetup equipment, IReadOnlyList<string> paths) =>
+        Count(equipment.ArmamentInventory, string.Join('\n', Ocr.GetText(paths)), CatalogSelection.Entries("Armaments").Select(entry => CatalogSelection.Text(entry, "NameText")));
+
+    /// <summary>
+    /// Counts each catalog name in the text. A name found replaces the stored quantity of that name
+    /// for the account id; names not found keep theirs. Returns the number of names found.
+    /// </summary>
+    public static int Count(List<InventoryItem> inventory, string text, IEnumerable<string> names, string rokId = "")
     {
-        var text = string.Join('\n', Ocr.GetText(paths));
-        foreach (var name in CatalogSelection.Entries("Armaments").Select(entry => CatalogSelection.Text(entry, "NameText")).Where(name => name.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
+        var found = 0;
+        foreach (var name in names.Where(name => name.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             var quantity = Regex.Matches(text, Regex.Escape(name), RegexOptions.IgnoreCase).Count;
             if (quantity == 0) continue;
-            equipment.ArmamentInventory.RemoveAll(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
-            equipment.ArmamentInventory.Add(new InventoryItem { Name = name, Quantity = quantity });
+            inventory.RemoveAll(item => item.RokId == rokId && string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+            inventory.Add(new InventoryItem { RokId = rokId, Name = name, Quantity = quantity });
+            found++;
         }
+        return found;
     }
 }
 

@@ -99,24 +99,55 @@ public static partial class RokStatisticsImport
         return result;
     }
 
+    /// <summary>Writes what a Resources or Speedups screenshot read to the account and moves that screen's import time.</summary>
+    public static void ApplyScreenshot(AccountSettings account, RokScreenshotImportResult result, DateTimeOffset nowUtc)
+    {
+        // Any screen type other than Resources is treated as a speed-up screen.
+        if (result.ScreenType == RokStatisticsScreenType.Resources)
+        {
+            // Each resource reads two keys, "<Name>.FromItems" and "<Name>.Total". For example,
+            // "Food.Total" goes to the Food amount's Total.
+            ApplyResource(result, "Food", account.Resources.Breakdown.Food);
+            ApplyResource(result, "Wood", account.Resources.Breakdown.Wood);
+            ApplyResource(result, "Stone", account.Resources.Breakdown.Stone);
+            ApplyResource(result, "Gold", account.Resources.Breakdown.Gold);
+            ApplyResource(result, "Crystals", account.Resources.Breakdown.Crystals);
+            // The import timestamp is set even when no resource key was found.
+            account.Resources.LastResourceImportUtc = nowUtc;
+        }
+        else
+        {
+            ApplyDetectedValue(result, "Building", value => account.Resources.Speedups.Building = value);
+            ApplyDetectedValue(result, "Research", value => account.Resources.Speedups.Research = value);
+            ApplyDetectedValue(result, "Training", value => account.Resources.Speedups.Training = value);
+            ApplyDetectedValue(result, "Healing", value => account.Resources.Speedups.Healing = value);
+            ApplyDetectedValue(result, "Universal", value => account.Resources.Speedups.Universal = value);
+            account.Resources.LastSpeedupImportUtc = nowUtc;
+        }
+    }
+
+    private static void ApplyResource(RokScreenshotImportResult result, string key, ResourceAmount target)
+    {
+        ApplyDetectedValue(result, key + ".FromItems", value => target.FromItems = value);
+        ApplyDetectedValue(result, key + ".Total", value => target.Total = value);
+    }
+
+    private static void ApplyDetectedValue(RokScreenshotImportResult result, string key, Action<string> apply)
+    {
+        // A key missing from the result, or read as "", leaves the stored field as it was, so a
+        // partial read never blanks earlier values.
+        if (result.Values.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value))
+        {
+            apply(value.Trim());
+        }
+    }
+
     /// <summary>
     /// Counts each catalog equipment name in an inventory screenshot. A name found replaces the
     /// stored quantity of that name for the account. Returns the number of names found.
     /// </summary>
-    public static int ImportEquipmentInventory(string rokId, string path, EquipmentInventory inventory)
-    {
-        var text = Ocr.GetText([path])[0];
-        var added = 0;
-        foreach (var name in EquipmentGameCatalog.Entries.Select(entry => CatalogSelection.Text(entry, "Name")).Where(name => name.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
-        {
-            var quantity = Regex.Matches(text, Regex.Escape(name), RegexOptions.IgnoreCase).Count;
-            if (quantity == 0) continue;
-            inventory.RemoveAll(item => item.RokId == rokId && string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
-            inventory.Add(new InventoryItem { RokId = rokId, Name = name, Quantity = quantity });
-            added++;
-        }
-        return added;
-    }
+    public static int ImportEquipmentInventory(string rokId, string path, EquipmentInventory inventory) =>
+        EquipmentInventoryManager.Count(inventory, Ocr.GetText([path])[0], EquipmentGameCatalog.Entries.Select(entry => CatalogSelection.Text(entry, "Name")), rokId);
 
     /// <summary>
     /// The reference for the active set's march: its troop type and the armaments and formations

@@ -1,5 +1,6 @@
 using RokAccountNotes.Models;
 using RokAccountNotes.Services;
+using RokAccountNotes.Views;
 
 namespace RokAccountNotes.ViewModels;
 
@@ -29,6 +30,8 @@ public sealed partial class NoteViewModel
         else if (screen == "Speedups") Account.Resources.LastSpeedupImportUtc = importedAt.ToUniversalTime();
         else Account.Statistics.LastImportedUtc[screen] = importedAt.ToUniversalTime();
         Raise(nameof(LastResourceImportText)); Raise(nameof(LastSpeedupImportText)); Raise(nameof(ResourceLastRead));
+        // The balances count rewards since the import time, so they are recomputed from the new one.
+        if (screen is "Resources" or "Speedups") RefreshRewardBalances();
         changed();
     }
 
@@ -77,6 +80,17 @@ public sealed partial class NoteViewModel
         changed();
         return Task.FromResult(true);
     }
+
+    /// <summary>
+    /// The requests that apply checklist tasks to this account, each in its own recurrence. A task
+    /// the account already holds, with the same text and recurrence, is left out, so applying never
+    /// gives the account a second copy.
+    /// </summary>
+    public IEnumerable<DailyTaskCreationRequest> DailyTaskRequests(IEnumerable<NoteTask> templates) => templates
+        .Where(template => !Account.Tasks.Any(task => task.Recurrence == template.Recurrence && string.Equals(task.Text, template.Text, StringComparison.OrdinalIgnoreCase)))
+        .Select(template => new DailyTaskCreationRequest(template.Text, true, false, false, false, false,
+            template.Recurrence switch { ChecklistRecurrence.Weekly => DailyTaskKind.Weekly, ChecklistRecurrence.Individual => DailyTaskKind.Individual, _ => DailyTaskKind.Daily },
+            template.KeepCompletedVisible, false, new TaskSchedule()));
 
     public void UpdateStockCatalog(IReadOnlyList<InventoryItem> items)
     {

@@ -35,6 +35,7 @@ public sealed partial class NoteViewModel : ObservableObject
         _resourceReports = [];
         _resourceTrades = [];
         ResourceCounters = [];
+        StockCatalog = account.ArmamentInventory.Where(item => item.Quantity > 0).ToList();
         CurrentBuildingSpeedups = "—";
         CurrentResearchSpeedups = "—";
         CurrentTrainingSpeedups = "—";

@@ -347,7 +347,7 @@ public partial class AccountNotesControl : UserControl
 
         box.SetCurrentValue(TextBox.TextProperty, formatted);
         // SetCurrentValue keeps the binding, and the explicit UpdateSource pushes the formatted
-        // text to the model, since losing focus has already committed the unformatted text.
+        // text to the model, which each keystroke has already given the unformatted text.
         box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         ViewModel.StructuredChanged();
     }
@@ -557,10 +557,10 @@ public partial class AccountNotesControl : UserControl
         if (templates.Count == 0)
             return;
 
-        // Each template goes to the host as one daily task for this account, in the form the task
-        // dialog builds; a daily task without an alarm has an empty schedule.
-        foreach (var template in templates)
-            await _createDailyTasks(_account, new DailyTaskCreationRequest(template.Text, true, false, false, false, false, DailyTaskKind.Daily, template.KeepCompletedVisible, false, new TaskSchedule()));
+        // Each template the account does not hold yet goes to the host as one task of its own
+        // recurrence for this account, in the form the task dialog builds.
+        foreach (var request in ViewModel.DailyTaskRequests(templates))
+            await _createDailyTasks(_account, request);
         ToolDialog.Show(Window.GetWindow(this), "Applied to this account.", "Create tasks", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 

@@ -376,9 +376,9 @@ namespace RokAccountNotes.Views
         {
             if (sender is not TextBox textBox) return;
             ViewModel.SetGoldenChestDuration(textBox.Text);
-            // The box is rewritten from the view model so invalid or loose input is replaced by
-            // the duration actually stored.
-            textBox.Text = ViewModel.GoldenChestTimerText;
+            // The box is read again from the view model so invalid or loose input is replaced by
+            // the duration actually stored; its binding stays, so it keeps following the countdown.
+            textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
         }
 
         private void EquipmentSet_Click(object sender, RoutedEventArgs e)

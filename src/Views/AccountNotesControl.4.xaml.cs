@@ -14,29 +14,7 @@ public partial class AccountNotesControl : UserControl
 {
     private void ApplyScreenshotResult(RokScreenshotImportResult result)
     {
-        // Any screen type other than Resources is treated as a speed-up screen.
-        if (result.ScreenType == RokStatisticsScreenType.Resources)
-        {
-            // Each resource reads two keys, "<Name>.FromItems" and "<Name>.Total". For example,
-            // "Food.Total" goes to the Food amount's Total.
-            ApplyResource(result, "Food", _account.Resources.Breakdown.Food);
-            ApplyResource(result, "Wood", _account.Resources.Breakdown.Wood);
-            ApplyResource(result, "Stone", _account.Resources.Breakdown.Stone);
-            ApplyResource(result, "Gold", _account.Resources.Breakdown.Gold);
-            ApplyResource(result, "Crystals", _account.Resources.Breakdown.Crystals);
-            // The import timestamp is set even when no resource key was found.
-            _account.Resources.LastResourceImportUtc = DateTimeOffset.UtcNow;
-        }
-        else
-        {
-            ApplyDetectedValue(result, "Building", value => _account.Resources.Speedups.Building = value);
-            ApplyDetectedValue(result, "Research", value => _account.Resources.Speedups.Research = value);
-            ApplyDetectedValue(result, "Training", value => _account.Resources.Speedups.Training = value);
-            ApplyDetectedValue(result, "Healing", value => _account.Resources.Speedups.Healing = value);
-            ApplyDetectedValue(result, "Universal", value => _account.Resources.Speedups.Universal = value);
-            _account.Resources.LastSpeedupImportUtc = DateTimeOffset.UtcNow;
-        }
-
+        RokStatisticsImport.ApplyScreenshot(_account, result, DateTimeOffset.UtcNow);
         ViewModel.ScreenshotImported();
         // Force binding refresh.
         DataContext = null;
@@ -44,22 +22,6 @@ public partial class AccountNotesControl : UserControl
         // ViewModel alone would not raise a change, so values written straight into _account would
         // not show.
         DataContext = ViewModel;
-    }
-
-    private static void ApplyResource(RokScreenshotImportResult result, string key, RokAccountNotes.Models.ResourceAmount target)
-    {
-        ApplyDetectedValue(result, key + ".FromItems", value => target.FromItems = value);
-        ApplyDetectedValue(result, key + ".Total", value => target.Total = value);
-    }
-
-    private static void ApplyDetectedValue(RokScreenshotImportResult result, string key, Action<string> apply)
-    {
-        // A key missing from the result leaves the stored field as it was, so a partial read never
-        // blanks earlier values.
-        if (result.Values.TryGetValue(key, out var value))
-        {
-            apply(value.Trim());
-        }
     }
 
     // Skill fields allow only digits (skill effects are whole numbers).

@@ -130,7 +130,7 @@ public partial class AccountNotesControl : UserControl
         EquipmentContent.IsVisibleChanged += (_, _) => UpdateEquipmentTabs();
         UpdateEquipmentTabs();
         _recurringTaskTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        _recurringTaskTimer.Tick += (_, _) => ViewModel.EnsureRecurringTasks(DateTimeOffset.UtcNow);
+        _recurringTaskTimer.Tick += (_, _) => ViewModel.TickRecurringTasks(DateTimeOffset.UtcNow);
         Loaded += (_, _) =>
         {
             ViewModel.TaskDesktopNotificationRequested += NotifyDailyTaskDue;
@@ -147,7 +147,7 @@ public partial class AccountNotesControl : UserControl
                 // This one-shot timer is stopped before the repeating timer starts, so only one
                 // timer drives the checks from then on.
                 startTimer.Stop();
-                ViewModel.EnsureRecurringTasks(DateTimeOffset.UtcNow);
+                ViewModel.TickRecurringTasks(DateTimeOffset.UtcNow);
                 _recurringTaskTimer?.Start();
             };
             startTimer.Start();
@@ -340,6 +340,7 @@ public partial class AccountNotesControl : UserControl
                 ViewModel.Contribution = parsed.Contribution;
                 ViewModel.CityCenterUpgradesToGo = parsed.CityCenterUpgradesToGo;
                 ViewModel.SetLastImported("Goals", DateTimeOffset.Now);
+                SetImportStatus($"Imported Goals: Science {parsed.ScienceLevel}, Tech {parsed.TechLevel}, Contribution {parsed.Contribution:N0}, City Center upgrades to go {parsed.CityCenterUpgradesToGo}.", false);
                 return;
             }
             if (kind == "Resources")
@@ -397,6 +398,10 @@ public partial class AccountNotesControl : UserControl
             }
             ViewModel.ApplyStatistics(RokStatisticsImport.ParseGeneralInfo(Services.Ocr.GetText(paths)));
             ViewModel.SetLastImported("General", DateTimeOffset.Now);
+            // The values sit in a dictionary, which raises no change, so the bindings read it again.
+            DataContext = null;
+            DataContext = ViewModel;
+            SetImportStatus("Imported General Information.", false);
         }
         catch (Exception ex) { MessageBox.Show("The screenshot could not be read.\n\n" + ex.Message, "Screenshot import failed", MessageBoxButton.OK, MessageBoxImage.Warning); }
         finally { Mouse.OverrideCursor = null; }
