@@ -85,7 +85,7 @@ public sealed class NotesAccountDocument
         {
             // Buffs without an included civilization take it from the document
             // or, failing that, from the account.
-            foreach (var module in account.Buffs.Military.Concat(account.Buffs.Economic))
+            foreach (var module in (account.Buffs.Military ?? []).Concat(account.Buffs.Economic ?? []))
                 module.IncludedCivilizationBuffId ??= CivilizationBuffId ?? CivilizationId ?? account.CivilizationBuffId ?? account.CivilizationId;
         }
         account.Troops = Troops;
