@@ -131,13 +131,13 @@ public sealed class JsonSettingsService : ISettingsService
         }
     }
     /// <summary>
-    /// Any schema above SupportedSchema blocks all later writes, not just the current call, then
-    /// throws.
+    /// Any schema above SupportedSchema throws and, unless blockWrites is false, blocks all later
+    /// writes, not just the current call.
     /// </summary>
-    private void RequireSupportedSchema(int schema)
+    private void RequireSupportedSchema(int schema, bool blockWrites = true)
     {
         if (schema <= SupportedSchema) return;
-        _writesBlocked = true;
+        if (blockWrites) _writesBlocked = true;
         throw new InvalidOperationException($"This data requires a newer version of ROK Notes (schema {schema}). Install the latest version directly. Your data has not been changed.");
     }
 
@@ -277,7 +277,8 @@ public sealed class JsonSettingsService : ISettingsService
         try
         {
             var restored = await JsonSerializer.DeserializeAsync<AppConfiguration>(stream, _json, cancellationToken) ?? throw new JsonException("The backup contains no configuration.");
-            RequireSupportedSchema(restored.SchemaVersion);
+            // A refused backup leaves the live data, and saving it, as they were.
+            RequireSupportedSchema(restored.SchemaVersion, blockWrites: false);
             Normalize(restored);
             // The live file is copied aside before the restored data replaces it.
             var before = Path.Combine(ConfigurationDirectory, $"config.before-restore-{DateTime.Now:yyyyMMdd-HHmmss}.json");
