@@ -37,7 +37,7 @@ namespace RokAccountNotes.Persistence
                 // Lookup order for "x41-ohana": scoped target, then the prefix-plus-id target,
                 // then the single legacy target.
                 if(websiteConnectionId=="x41-ohana"&&CredRead(TargetPrefix+rokId,CredentialTypeGeneric,0,out pointer))return ReadPointer(pointer,rokId);
-                if(!CredRead(LegacyTargetName,CredentialTypeGeneric,0,out pointer))return null;
+                if(websiteConnectionId!="x41-ohana"||!CredRead(LegacyTargetName,CredentialTypeGeneric,0,out pointer))return null;
             }
             return ReadPointer(pointer,rokId);
         }
