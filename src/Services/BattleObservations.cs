@@ -34,7 +34,7 @@ public static class BattleObservations
     static JsonElement Field(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(key, out var v) ? v : default;
     static int Integer(JsonElement e, string key)
     {
-        if (Field(e, key).TryGetInt32(out var v)) return v;
+        if (Field(e, key).ValueKind == JsonValueKind.Number && Field(e, key).TryGetInt32(out var v)) return v;
         // Accepts whole numbers written beyond Int32 parsing, such as 3.0, if they fit in int.
         // Fractions like 3.5 and non-numbers throw.
         if (Field(e, key).ValueKind != JsonValueKind.Number || !Field(e, key).TryGetDecimal(out var d) || d != decimal.Truncate(d) || d < int.MinValue || d > int.MaxValue) throw new InvalidDataException("Missing integer: " + key);
