@@ -67,12 +67,15 @@ public static class BookingJournal
             // Malformed mail JSON is swallowed by the catch, so the title alone is used and the
             // mail counts as ordinary rewards.
             using var mail = JsonDocument.Parse(r.RawMailJson);
-            if (mail.RootElement.TryGetProperty("body", out var detailed))
+            if (mail.RootElement.ValueKind == JsonValueKind.Object &&
+                mail.RootElement.TryGetProperty("body", out var detailed) &&
+                detailed.ValueKind == JsonValueKind.Object)
             {
                 if (detailed.TryGetProperty("subTitle", out var subtitle) &&
                     subtitle.ValueKind == JsonValueKind.String)
                     body = subtitle.GetString() ?? "";
                 individualReward = detailed.TryGetProperty("subType", out var mailKind) &&
+                    mailKind.ValueKind == JsonValueKind.Number &&
                     mailKind.TryGetInt32(out var value) && value == 26;
             }
         }
