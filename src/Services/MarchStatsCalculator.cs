@@ -246,7 +246,7 @@ public static class MarchStatsCalculator
                 label = Regex.Replace(label, @"\b" + troopType + @"s?\b", "", RegexOptions.IgnoreCase);
             }
         }
-        label = Regex.Replace(label, @"\b(?:Troop|Troops|All Troops)\b", "", RegexOptions.IgnoreCase);
+        label = Regex.Replace(label, @"\b(?:Troop|Troops|All Troops)\b(?!\s+Capacity\b)", "", RegexOptions.IgnoreCase);
         // A bare "Capacity" is taken to mean Unit Capacity, not Troop Capacity.
         if (label.Trim().Equals("Capacity", StringComparison.OrdinalIgnoreCase)) label = "Unit Capacity";
         bool baseOnly = Regex.IsMatch(label, @"\bBase\b", RegexOptions.IgnoreCase);
