@@ -184,6 +184,15 @@ public static class RecurringChecklistService
             StartGoldenChestTimer(account.RecurringChecklist, nowUtc);
             return true;
         }
+        // On a new UTC day, ticks recorded for the previous day are cleared from the list before
+        // the daily completion list is reset, so a later sync does not count them for today.
+        if (account.RecurringChecklist.DailyCompletionDateUtc != DateOnly.FromDateTime(nowUtc.UtcDateTime))
+        {
+            foreach (var item in (account.Tasks ?? []).Where(item => !ReferenceEquals(item, task) && item.IsCompleted &&
+                item.Recurrence == ChecklistRecurrence.Daily &&
+                account.RecurringChecklist.CompletedDailyKeys.Contains(item.RecurrenceKey, StringComparer.OrdinalIgnoreCase)))
+                item.IsCompleted = false;
+        }
         MarkComplete(account.RecurringChecklist, task.RecurrenceKey, nowUtc, null, task.Recurrence);
         return true;
     }
