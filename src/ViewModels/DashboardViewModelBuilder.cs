@@ -50,12 +50,12 @@ public static partial class DashboardViewModelBuilder
         // history will be treated as unrelated.
         foreach (var farm in farms) Add(configuration.FarmResourceHistory
             .GetValueOrDefault(Digits(farm.RokId)) ?? new(), farm.RokId.Trim());
-        // Snapshot times are truncated to the minute, so several captures within one minute
-        // produce a single chart point. At most the newest 180 minutes are kept, which caps the
-        // number of points regardless of how much history exists.
+        // Snapshot times are grouped by minute, so several captures within one minute produce a
+        // single chart point at the latest of them. At most the newest 180 minutes are kept,
+        // which caps the number of points regardless of how much history exists.
         var moments = histories.SelectMany(history => history.Select(snapshot => snapshot.CapturedAtUtc))
-            .Select(value => new DateTimeOffset(value.Year, value.Month, value.Day, value.Hour, value.Minute, 0, TimeSpan.Zero))
-            .GroupBy(value => value).Select(group => group.Max()).OrderBy(value => value).TakeLast(180).ToList();
+            .GroupBy(value => new DateTimeOffset(value.Year, value.Month, value.Day, value.Hour, value.Minute, 0, TimeSpan.Zero))
+            .Select(group => group.Max()).OrderBy(value => value).TakeLast(180).ToList();
         if (moments.Count == 0) return Array.Empty<DashboardResourceHistoryPoint>();
         var points = new List<DashboardResourceHistoryPoint>(moments.Count);
         foreach (var moment in moments)
@@ -529,7 +529,8 @@ public static partial class DashboardViewModelBuilder
     /// </summary>
     private static IReadOnlyList<DashboardKingdomResource> BuildKingdomResources(
         IReadOnlyList<AccountSettings> accounts, IReadOnlyList<WebsiteFarm> farms) => accounts
-        .Select(account => (Kingdom: account.Kingdom, Identity: Digits(account.RokId),
+        .Select(account => (Kingdom: account.Kingdom,
+            Identity: Digits(account.RokId) is { Length: > 0 } digits ? digits : $"slot:{account.Slot}",
             Amount: Amount(account.Resources.Breakdown.Food.Total)
                     + Amount(account.Resources.Breakdown.Wood.Total)
                     + Amount(account.Resources.Breakdown.Stone.Total)
