@@ -113,7 +113,7 @@ public sealed class ActionPointSetupWindow : Window
             // The comparison defaults must match the ones used to prefill the boxes, 1500 plus the
             // parsed limit bonus and 30 seconds, or an untouched dialog for an untracked account
             // would count as a change and demand a Current AP.
-            var changedScalar = max != (balance?.Maximum ?? 1500 + bonus) || sec != (balance?.SecondsPerPoint ?? 30) || used.IsChecked != (balance?.DailyGrantUsed ?? false);
+            var changedScalar = max != (balance?.Current is null ? 1500 + bonus : balance.Maximum) || sec != (balance?.SecondsPerPoint ?? 30) || used.IsChecked != (balance?.DailyGrantUsed ?? false);
             if (!string.IsNullOrWhiteSpace(current.Text) || changedScalar)
             {
                 var rawAp = current.Text;
