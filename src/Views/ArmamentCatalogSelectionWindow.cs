@@ -89,6 +89,7 @@ public sealed class ArmamentCatalogSelectionWindow : Window
             // slot's own armament; later selection changes start from what the rows already show.
             var previous = (firstSelection && item.Name == slot?.Name) ? slot.Attributes.ToArray() : [];
             if (firstSelection) retainedAttributes.Clear();
+            var pending = previous.ToList();
             for (var row = 0; row < rolls.Count; row++)
             {
                 var (choice, value, _) = rolls[row];
@@ -101,10 +102,10 @@ public sealed class ArmamentCatalogSelectionWindow : Window
                 choice.SelectedItem = options.FirstOrDefault(o => o.Name == oldName && item.Name == previousName)
                     ?? ((ArmamentRollOption[])choice.ItemsSource)[0];
                 if (item.Name != previousName) value.Text = "";
-                // Each row takes the first saved attribute whose name (case-insensitive) is among
-                // that row's options; a later match overwrites an earlier one in the same row.
-                foreach (var attribute in previous)
-                    if (ArmamentRollCatalog.TryRead(attribute, out var name, out var rolled) && options.FirstOrDefault(option => option.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) is { } matching) { choice.SelectedItem = matching; value.Text = rolled; }
+                // Each row takes the first saved attribute, not already placed in an earlier row,
+                // whose name (case-insensitive) is among that row's options.
+                foreach (var attribute in pending)
+                    if (ArmamentRollCatalog.TryRead(attribute, out var name, out var rolled) && options.FirstOrDefault(option => option.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) is { } matching) { choice.SelectedItem = matching; value.Text = rolled; pending.Remove(attribute); break; }
             }
             // On the first selection only, keeps saved attributes that cannot be parsed or whose
             // name matches no option in any of the three rows, so the OK handler writes them back
