@@ -513,7 +513,8 @@ public partial class BattleReportsControl : UserControl
             Line("Slot " + slot.Name + " · " + (Get(armament, "NameText") ?? "Armament " + itemId), true);
             var icon = Get(armament, "Icon");
             if (icon?.Length > 0)
-                Loadout.Children.Add(new Image { Source = new BitmapImage(new Uri("pack://application:,,,/ROK Notes;component/Resources/ArmamentImages/" + icon + ".png")), Width = 48, Height = 48, HorizontalAlignment = HorizontalAlignment.Left });
+                try { Loadout.Children.Add(new Image { Source = new BitmapImage(new Uri("pack://application:,,,/ROK Notes;component/Resources/ArmamentImages/" + icon + ".png")), Width = 48, Height = 48, HorizontalAlignment = HorizontalAlignment.Left }); }
+                catch (IOException) { }
             foreach (var pair in (Get(slot.Value, "Buffs") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
             {
                 var parts = pair.Split('_');
