@@ -149,6 +149,8 @@ public sealed class MaterialCalculatorWindow : Window
         calculatorGrid.Children.Add(rightPanel);
         content.Children.Add(calculatorGrid);
         content.Children.Add(BuildDailyMaterialSupport());
+        content.Children.Add(BuildProductionPanel());
+        content.Children.Add(_forecastStatus);
 
         var calculate = new Button
         {
@@ -161,6 +163,7 @@ public sealed class MaterialCalculatorWindow : Window
         };
         calculate.Click += Calculate_Click;
         content.Children.Add(calculate);
+        content.Children.Add(_resultGrid);
 
         content.Children.Add(BuildDailyTransferPanel());
 
@@ -540,6 +543,7 @@ public sealed class MaterialCalculatorWindow : Window
         _applyResultStatus.Margin = new Thickness(0, 9, 0, 0);
         _applyResultStatus.TextWrapping = TextWrapping.Wrap;
         _applyResultStatus.Foreground = Brushes.WhiteSmoke;
+        panel.Children.Add(_applyResultStatus);
         return new Border
         {
             Child = panel,
