@@ -103,8 +103,8 @@ public partial class NoteWindow : Window
     private double CurrentScale()
     {
         var helper = new WindowInteropHelper(this);
-        // Before the window has a handle, 96 DPI (scale 1.0) is assumed.
-        var dpi = helper.Handle == IntPtr.Zero ? 96u : NativeMethods.GetDpiForWindow(helper.Handle);
+        // The handle is created if needed, so the DPI can be read before the window is first shown.
+        var dpi = NativeMethods.GetDpiForWindow(helper.EnsureHandle());
         return dpi > 0 ? dpi / 96.0 : 1.0;
     }
 
