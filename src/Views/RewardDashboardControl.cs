@@ -497,6 +497,7 @@ public sealed class RewardDashboardControl : UserControl
         else if (_expanded.Contains("total")) foreach (AccountChoice account in _accounts.Where(a => ids.Contains(a.Id)))
             _table.Children.Add(Row(account.Name, RewardDashboardSummary.Gathering(rows.Where(g => g.Receiver == account.Id),
                 bonuses.Where(b => b.Receiver == account.Id)), null, 1, null, account.Color));
+        _status.Visibility = Visibility.Visible;
         _status.Text = (_barbs ? $"{RewardDashboardSummary.BarbarianCount(barbarianRows)} barbarians · {barbarianRows.Count - RewardDashboardSummary.BarbarianCount(barbarianRows)} partial attacks excluded from Count. " : $"{rows.Count} gathering reports · {bonuses.Count} bonus reports. ") + _importStatus;
         if (_barbs)
         {
