@@ -166,6 +166,9 @@ public sealed class SeasonSetupControl : UserControl
             {
                 var latest = await client.GetSeasonSetupAsync(_season);
                 if (!ReferenceEquals(client, Client)) return;
+                // The save is retried only when the server's rules still match the ones these edits
+                // were based on; otherwise the newer rules are shown instead of being overwritten.
+                if (latest.GetProperty("rules").GetRawText() != _savedRules) { Display(latest, force: true); _status.Text = "The rules were changed elsewhere in the meantime; the latest rules are shown. Please re-apply your edits."; return; }
                 // The rules are always set here, because a conflict can only come from the save
                 // call, which runs after Read has succeeded.
                 var retry = await client.SaveSeasonSetupAsync(_season, latest.GetProperty("revision").GetInt32(), latest.GetProperty("csrf").GetString()!, rules!);
