@@ -525,7 +525,9 @@ public partial class SettingsWindow : Window
         // The default file name includes local time in yyyyMMdd-HHmmss form, so backups sort by
         // when they were made.
         var dialog = new SaveFileDialog { Filter = "JSON backup (*.json)|*.json", FileName = $"RokAccountNotes-{DateTime.Now:yyyyMMdd-HHmmss}.json" };
-        if (dialog.ShowDialog(this) == true) await _settings.BackupAsync(dialog.FileName);
+        if (dialog.ShowDialog(this) != true) return;
+        try { await _settings.BackupAsync(dialog.FileName); }
+        catch (Exception failure) { ShowError("The backup could not be created:\n" + failure.Message); }
     }
 
     private async void Restore_Click(object sender, RoutedEventArgs e)
@@ -535,7 +537,8 @@ public partial class SettingsWindow : Window
         if (ToolDialog.Show(this, "Replace the current configuration with this backup?", "ROK Notes", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         // After a restore, all editors are rebuilt from the restored configuration, and then the
         // app is told to apply it.
-        await _settings.RestoreAsync(dialog.FileName); LoadValues(); await _actions.ConfigurationAppliedAsync();
+        try { await _settings.RestoreAsync(dialog.FileName); LoadValues(); await _actions.ConfigurationAppliedAsync(); }
+        catch (Exception failure) { ShowError("The backup could not be restored:\n" + failure.Message); }
     }
 
     private void TextColor_Click(object sender, RoutedEventArgs e) => ChooseColor(TextColorBox);
