@@ -159,9 +159,9 @@ public static class ToolDialog
         if (result != MessageBoxResult.None) return result;
         // A custom-labelled prompt picked none of its buttons (title-bar X): Cancel, not No.
         if (buttonLabels != null) return MessageBoxResult.Cancel;
-        // Without custom labels, a dismissed Yes/No or Yes/No/Cancel prompt reports No and any
+        // Without custom labels, a dismissed Yes/No prompt reports No and any
         // other layout reports Cancel, whatever Escape would have picked.
-        return buttons is MessageBoxButton.YesNoCancel or MessageBoxButton.YesNo
+        return buttons is MessageBoxButton.YesNo
             ? MessageBoxResult.No
             : MessageBoxResult.Cancel;
 
