@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RokAccountNotes.Tests;
 
-/// <summary>Balances estimated from reports: ResourceChestBalance, ActionPointLedger, DispatchActionPoints, MaterialCalculatorService.</summary>
+/// <summary>Balances estimated from reports: ResourceChestBalance, ActionPointLedger, DispatchActionPoints, MaterialCalculatorService, BookingJournal mail names.</summary>
 public sealed class BalanceTests
 {
     private static readonly DateTimeOffset Baseline = new(2026, 12, 1, 12, 0, 0, TimeSpan.Zero);
@@ -100,5 +100,12 @@ public sealed class BalanceTests
         MaterialCalculatorService.ApplyToChecklist(checks, result, 60, Now);
         Assert.Equal([18L, 0, 35, 0], checks.CraftingsByMaterial);
         Assert.Equal((true, false, true, false), (checks.Leather, checks.Iron, checks.Ebony, checks.AnimalBone));
+    }
+
+    [Fact]
+    public void RewardMailOfAnotherShapeIsNamedByItsTitle()
+    {
+        foreach (var mail in new[] { "[]", "{\"body\":[]}", "{\"body\":{\"subType\":\"26\"}}" })
+            Assert.Equal(("Rewards", "Gift"), BookingJournal.MailName(new OtherRewardReport("42", "o1", Now, "System", "Gift", [], mail)));
     }
 }

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RokAccountNotes.Tests;
 
-/// <summary>Dashboard figures: DashboardViewModelBuilder focus items, RewardDashboardSummary fort counts.</summary>
+/// <summary>Dashboard figures: DashboardViewModelBuilder focus items and kingdom totals, RewardDashboardSummary fort counts.</summary>
 public sealed class DashboardTests
 {
     private static readonly DateTimeOffset Now = new(2026, 12, 11, 10, 0, 0, TimeSpan.Zero);
@@ -52,5 +52,21 @@ public sealed class DashboardTests
 
         var total = RewardDashboardSummary.Forts(encounters);
         Assert.Equal((1, 1, 1, 200d), (total.Forts, total.Camps, total.AwaitingReward, total.AwardedAp));
+    }
+
+    [Fact]
+    public void KingdomTotalsCountEveryAccountWithoutAnId()
+    {
+        var configuration = new AppConfiguration();
+        foreach (var slot in new[] { 1, 2 })
+        {
+            var account = AccountSettings.Create(slot, RokInstanceType.Normal, null, "#FF000000");
+            account.Kingdom = "12";
+            account.Resources.Breakdown.Food.Total = "3M";
+            configuration.Accounts.Add(account);
+        }
+        var snapshot = new NotesDataSnapshot(configuration, configuration.Accounts, configuration.Accounts, [], [], true, null, "");
+
+        Assert.Equal(new DashboardKingdomResource("Kd 12", "6 M"), Assert.Single(DashboardViewModelBuilder.Build(snapshot, Now).KingdomResources));
     }
 }

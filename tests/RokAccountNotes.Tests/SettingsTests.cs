@@ -58,4 +58,17 @@ public sealed class SettingsTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.SaveAsync());
         Assert.Equal(newer, File.ReadAllText(_folder["config.json"]));
     }
+
+    [Fact]
+    public async Task RefusedNewerBackupLeavesSavingAllowed()
+    {
+        var service = new JsonSettingsService(_log);
+        await service.LoadAsync();
+        File.WriteAllText(_folder["newer.json"], $"{{\"SchemaVersion\": {JsonSettingsService.SupportedSchema + 1}}}");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.RestoreAsync(_folder["newer.json"]));
+
+        service.Current.Accounts[0].AccountName = "Castle";
+        await service.SaveAsync();
+        Assert.Contains("Castle", File.ReadAllText(_folder["config.json"]));
+    }
 }
