@@ -34,12 +34,12 @@ public sealed record MaterialSupplyPurchase(
         // part is kept as the receiver.
         if (!receiver.StartsWith("player_", StringComparison.Ordinal) || receiver.Length <= 7
             || !receiver[7..].All(char.IsAsciiDigit) || string.IsNullOrWhiteSpace(id)
-            || mail.GetValueOrDefault("time") is not double milliseconds
-            || !double.IsFinite(milliseconds))
+            || mail.GetValueOrDefault("time") is not double microseconds
+            || !double.IsFinite(microseconds))
             return null;
-        // The mail time is in milliseconds; dividing by 1000 before FromUnixTimeMilliseconds
-        // yields a value a thousand times smaller, e.g. 1700000000000 becomes 1700000000.
+        // The mail time is in microseconds; dividing by 1000 gives milliseconds, e.g.
+        // 1700000000000000 becomes 1700000000000.
         return new MaterialSupplyPurchase(receiver[7..], id,
-            DateTimeOffset.FromUnixTimeMilliseconds(checked((long)(milliseconds / 1000d))));
+            DateTimeOffset.FromUnixTimeMilliseconds(checked((long)(microseconds / 1000d))));
     }
 }

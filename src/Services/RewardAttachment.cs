@@ -62,10 +62,10 @@ public sealed record OtherRewardReport(
             || receiver.Length <= "player_".Length
             || !receiver[7..].All(char.IsAsciiDigit)
             || string.IsNullOrWhiteSpace(reportId)
-            || mail.GetValueOrDefault("time") is not double milliseconds
-            || !double.IsFinite(milliseconds))
+            || mail.GetValueOrDefault("time") is not double microseconds
+            || !double.IsFinite(microseconds))
             throw new InvalidDataException("Missing reward report identity or timestamp.");
-        var observedAt = DateTimeOffset.FromUnixTimeMilliseconds(checked((long)(milliseconds / 1000.0)));
+        var observedAt = DateTimeOffset.FromUnixTimeMilliseconds(checked((long)(microseconds / 1000.0)));
         var rewards = new List<RewardAttachment>();
         foreach (var (key, value) in attachments)
         {
