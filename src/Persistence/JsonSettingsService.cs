@@ -86,8 +86,7 @@ public sealed class JsonSettingsService : ISettingsService
         try
         {
             AppConfiguration? config;
-            FileStream stream;
-            stream = File.OpenRead(ConfigPath);
+            var stream = File.OpenRead(ConfigPath);
             // The stream is disposed before any later copy or replace of the same file.
             try { config = await JsonSerializer.DeserializeAsync<AppConfiguration>(stream, _json) ?? throw new JsonException("The configuration file contains no data."); }
             finally { await stream.DisposeAsync(); }
@@ -250,8 +249,7 @@ public sealed class JsonSettingsService : ISettingsService
         Directory.CreateDirectory(ConfigurationDirectory);
         var temp = ConfigPath + ".tmp";
         var backup = ConfigPath + ".bak";
-        FileStream stream;
-        stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
+        var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
         try
         {
             await JsonSerializer.SerializeAsync(stream, Current, _json, cancellationToken);
@@ -272,8 +270,7 @@ public sealed class JsonSettingsService : ISettingsService
     /// </summary>
     public async Task RestoreAsync(string source, CancellationToken cancellationToken = default)
     {
-        FileStream stream;
-        stream = File.OpenRead(source);
+        var stream = File.OpenRead(source);
         try
         {
             var restored = await JsonSerializer.DeserializeAsync<AppConfiguration>(stream, _json, cancellationToken) ?? throw new JsonException("The backup contains no configuration.");

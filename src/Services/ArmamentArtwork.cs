@@ -6,7 +6,7 @@ namespace RokAccountNotes.Services;
 
 public static class ArmamentArtwork
 {
-    private static readonly Lazy<JsonDocument> Catalog = new Lazy<JsonDocument>((Func<JsonDocument>)(() => JsonDocument.Parse(typeof(RokAccountNotes.Services.ArmamentArtwork).Assembly.GetManifestResourceStream("RokAccountNotes.ArmamentCatalog"))));
+    private static readonly Lazy<JsonDocument> Catalog = new(() => JsonDocument.Parse(typeof(ArmamentArtwork).Assembly.GetManifestResourceStream("RokAccountNotes.ArmamentCatalog")));
 
         /// <summary>
         /// Lets "X Formation" and "X" match the same catalog entry; also turns a null name into an
@@ -19,7 +19,7 @@ public static class ArmamentArtwork
     /// ValueKind before reading properties.
     /// </summary>
     private static JsonElement Find(string section, string name) => Catalog.Value.RootElement.GetProperty(section).EnumerateArray()
-            .FirstOrDefault<JsonElement>((Func<JsonElement, bool>)(item => item.TryGetProperty("NameText", out JsonElement name1) && string.Equals(Normalize(name1.GetString()), Normalize(name), StringComparison.OrdinalIgnoreCase)));
+            .FirstOrDefault(item => item.TryGetProperty("NameText", out JsonElement name1) && string.Equals(Normalize(name1.GetString()), Normalize(name), StringComparison.OrdinalIgnoreCase));
 
     private static string Resource(string icon)
     {

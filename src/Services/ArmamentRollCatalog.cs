@@ -12,7 +12,7 @@ public sealed record ArmamentRollOption(int Id, string Name, string Range, decim
 
 public static class ArmamentRollCatalog
 {
-    private static readonly Lazy<JsonDocument> Data = new Lazy<JsonDocument>((Func<JsonDocument>)(() => JsonDocument.Parse(typeof(RokAccountNotes.Services.ArmamentRollCatalog).Assembly.GetManifestResourceStream("RokAccountNotes.ArmamentRolls"))));
+    private static readonly Lazy<JsonDocument> Data = new(() => JsonDocument.Parse(typeof(ArmamentRollCatalog).Assembly.GetManifestResourceStream("RokAccountNotes.ArmamentRolls")));
 
         public static IReadOnlyList<ArmamentRollOption> Options(JsonElement armament, int row)
     {
@@ -20,11 +20,11 @@ public static class ArmamentRollCatalog
         if (row is < 1 or > 3) throw new ArgumentOutOfRangeException("row");
         if (!armament.TryGetProperty("AttrShowGroupID", out JsonElement group)) return Array.Empty<ArmamentRollOption>();
         return Data.Value.RootElement.GetProperty("Rows").EnumerateArray()
-            .Where<JsonElement>((Func<JsonElement, bool>)(e => e.GetProperty("GroupID").GetInt32() == group.GetInt32() && e.GetProperty("Text1").GetInt32() == row))
-            .OrderBy<JsonElement, int>((Func<JsonElement, int>)(e => e.GetProperty("OrderID").GetInt32()))
+            .Where(e => e.GetProperty("GroupID").GetInt32() == group.GetInt32() && e.GetProperty("Text1").GetInt32() == row)
+            .OrderBy(e => e.GetProperty("OrderID").GetInt32())
             .Select(e => new ArmamentRollOption(
                 e.GetProperty("EffectID").GetInt32(),
-                ArmamentRollCatalog.Name(e.GetProperty("EffectID").GetInt32()),
+                Name(e.GetProperty("EffectID").GetInt32()),
                 e.GetProperty("Text2").GetString(),
                 e.GetProperty("Probability").GetDecimal() / 100m))
             .ToArray();
