@@ -88,9 +88,9 @@ public static class ArchivePaths
     }
     private static string IndexedPath(string root, string file)
     {
-        string root1 = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        string result = Path.GetFullPath(Path.Combine(root1, file));
-        return result.StartsWith(root1 + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? result : throw new InvalidDataException("Archive path escapes its root.");
+        string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        string result = Path.GetFullPath(Path.Combine(fullRoot, file));
+        return result.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? result : throw new InvalidDataException("Archive path escapes its root.");
     }
     public static byte[] ReadOriginal(string root, ArchiveRevision revision)
     {

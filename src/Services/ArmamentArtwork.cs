@@ -19,7 +19,7 @@ public static class ArmamentArtwork
     /// ValueKind before reading properties.
     /// </summary>
     private static JsonElement Find(string section, string name) => Catalog.Value.RootElement.GetProperty(section).EnumerateArray()
-            .FirstOrDefault(item => item.TryGetProperty("NameText", out JsonElement name1) && string.Equals(Normalize(name1.GetString()), Normalize(name), StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(item => item.TryGetProperty("NameText", out JsonElement itemName) && string.Equals(Normalize(itemName.GetString()), Normalize(name), StringComparison.OrdinalIgnoreCase));
 
     private static string Resource(string icon)
     {
