@@ -86,8 +86,7 @@ public sealed class JsonSettingsService : ISettingsService
         try
         {
             AppConfiguration? config;
-            FileStream stream;
-            stream = File.OpenRead(ConfigPath);
+            var stream = File.OpenRead(ConfigPath);
             // The stream is disposed before any later copy or replace of the same file.
             try { config = await JsonSerializer.DeserializeAsync<AppConfiguration>(stream, _json) ?? throw new JsonException("The configuration file contains no data."); }
             finally { await stream.DisposeAsync(); }
@@ -131,13 +130,13 @@ public sealed class JsonSettingsService : ISettingsService
         }
     }
     /// <summary>
-    /// Any schema above SupportedSchema blocks all later writes, not just the current call, then
-    /// throws.
+    /// Any schema above SupportedSchema throws and, unless blockWrites is false, blocks all later
+    /// writes, not just the current call.
     /// </summary>
-    private void RequireSupportedSchema(int schema)
+    private void RequireSupportedSchema(int schema, bool blockWrites = true)
     {
         if (schema <= SupportedSchema) return;
-        _writesBlocked = true;
+        if (blockWrites) _writesBlocked = true;
         throw new InvalidOperationException($"This data requires a newer version of ROK Notes (schema {schema}). Install the latest version directly. Your data has not been changed.");
     }
 
@@ -250,8 +249,7 @@ public sealed class JsonSettingsService : ISettingsService
         Directory.CreateDirectory(ConfigurationDirectory);
         var temp = ConfigPath + ".tmp";
         var backup = ConfigPath + ".bak";
-        FileStream stream;
-        stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
+        var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
         try
         {
             await JsonSerializer.SerializeAsync(stream, Current, _json, cancellationToken);
@@ -272,12 +270,12 @@ public sealed class JsonSettingsService : ISettingsService
     /// </summary>
     public async Task RestoreAsync(string source, CancellationToken cancellationToken = default)
     {
-        FileStream stream;
-        stream = File.OpenRead(source);
+        var stream = File.OpenRead(source);
         try
         {
             var restored = await JsonSerializer.DeserializeAsync<AppConfiguration>(stream, _json, cancellationToken) ?? throw new JsonException("The backup contains no configuration.");
-            RequireSupportedSchema(restored.SchemaVersion);
+            // A refused backup leaves the live data, and saving it, as they were.
+            RequireSupportedSchema(restored.SchemaVersion, blockWrites: false);
             Normalize(restored);
             // The live file is copied aside before the restored data replaces it.
             var before = Path.Combine(ConfigurationDirectory, $"config.before-restore-{DateTime.Now:yyyyMMdd-HHmmss}.json");
